@@ -1,0 +1,9 @@
+namespace SolreTor
+{
+    /// <summary>
+    /// Empty implementation of IDevicesOnBoarding.
+    /// </summary>
+    public class DevicesOnBoarding : IDevicesOnBoarding
+    {
+    }
+}

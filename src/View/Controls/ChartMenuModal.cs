@@ -1,0 +1,16 @@
+using SolreTor.Services;
+using SolreTor.View.Trend;
+using SolreTor.Resources.Languages;
+namespace SolreTor.View.Controls;
+
+public partial class ChartMenuModal: ContentPage
+{
+	/// <summary>
+	/// Modal page; layout comes from the paired markup file.
+	/// </summary>
+	public ChartMenuModal()
+	{
+		// Must run first; builds the markup-defined layout.
+		InitializeComponent();
+	}
+}

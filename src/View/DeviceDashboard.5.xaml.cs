@@ -1,0 +1,44 @@
+using System;
+using System.Linq;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Graphics;
+using Thirdparty_library_net.Connection;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using Microsoft.Maui.Storage;
+using Microsoft.AppCenter.Analytics;
+using SolreTor.View;
+using Microsoft.AspNetCore.SignalR.Client;
+using Microfluidics_PhenyNovaKit;
+using CommunityToolkit.Maui.Extensions;
+
+namespace SolreTor.View
+{
+    public partial class DeviceDashboard : ContentPage
+    {
+        /// <summary>
+        /// Async void because it is a UI event handler; an exception thrown by LoadChartData is not
+        /// observed by any caller. The popup stays open until the load completes, and stays visible
+        /// if the load throws.
+        /// </summary>
+        private async void OnChartMenuClicked(object sender, EventArgs e)
+        {
+            // Read selected settings from pickers
+            var rangePicker = (Picker)FindByName("RangePicker");
+            var aggPicker = (Picker)FindByName("AggregationPicker");
+            // A missing picker or no selection falls back to "Last 5 minutes" and "AVG", so both
+            // the save and the load always get non-null strings.
+            var savedRange = rangePicker?.SelectedItem?.ToString() ?? "Last 5 minutes";
+            var savedAgg = aggPicker?.SelectedItem?.ToString() ?? "AVG";
+            // Save settings before loading new data
+            SaveChartSettings(savedRange, savedAgg);
+            // Load chart data immediately with selected settings
+            await LoadChartData(savedRange, savedAgg, false);
+            // Hide popup
+            ChartMenuPopup.IsVisible = false;
+        }
+    }
+}

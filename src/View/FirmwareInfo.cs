@@ -1,0 +1,22 @@
+using Microsoft.Maui.Storage;
+
+namespace SolreTor.View;
+
+public partial class FirmwareInfo : ContentPage
+{
+    
+    public FirmwareInfo()
+    {
+        InitializeComponent();
+        LoadFirmwareInfo();
+    }
+    
+    private void LoadFirmwareInfo()
+    {
+        // load data from prefs
+        var firmwareInfo = Preferences.Get("firmwareinfo", "No firmware info available");
+        // The stored text replaces the placeholder text set in XAML, and the default message shows
+        // when the key was never saved.
+        responseLabel.Text = firmwareInfo;
+    }
+}
