@@ -1,6 +1,4 @@
-using Microcharts;
 using Microsoft.Maui.Platform;
-using SolreTor.Control;
 using SolreTor.ViewModel;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.Exceptions;

@@ -1,0 +1,8 @@
+namespace SolreTor.Model
+{
+    public class Login
+    {
+        public string userNameOrEmailAddress { get; set; }
+        public string password { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace SolreTor.View;
+
+public partial class LoginPage : ContentPage
+{
+    public LoginPage()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,12 @@
+namespace SolreTor.View;
+
+/// <summary>The home page: a button for each screen that nothing else opens.</summary>
+public partial class MainPage : ContentPage
+{
+    public MainPage()
+    {
+        InitializeComponent();
+    }
+
+    private async void OnFirmwareInfoClicked(object sender, EventArgs e) => await Navigation.PushAsync(new FirmwareInfo());
+}
