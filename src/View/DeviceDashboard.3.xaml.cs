@@ -800,11 +800,3 @@ public partial class DeviceDashboard : ContentPage
     }
     #endregion
 }
-/// <summary>
-/// Pairs a telemetry field key with the text shown for it in the carousel.
-/// </summary>
-public class TelemetryItem
-{
-    public string FieldName { get; set; }
-    public string DisplayName { get; set; }
-}

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using CommunityToolkit.Maui.Views;
-using Microsoft.Azure.Devices;
 using Microsoft.Extensions.Logging;
 using SolreTor.Data;
 using SolreTor.Model;
@@ -210,7 +209,7 @@ public partial class ChartMenuModal : ContentPage
 
                 if (result != null)
                 {
-                    if (_sourcePage == SourcePage.TelemetryDataService)
+                    if (_sourcePage == SourcePage.TelemetryChartView)
                     {
                         TelemetryDataService.UpdateData(result);
                     }
@@ -288,7 +287,7 @@ public partial class ChartMenuModal : ContentPage
                                 // Update UI on main thread
                                 MainThread.BeginInvokeOnMainThread(() =>
                                 {
-                                    if (_sourcePage == SourcePage.TelemetryDataService)
+                                    if (_sourcePage == SourcePage.TelemetryChartView)
                                     {
                                         TelemetryDataService.UpdateData(telemetryData);
                                     }
@@ -366,7 +365,7 @@ public partial class ChartMenuModal : ContentPage
 
         // Any source other than TelemetryDataService is watched through TelemetryDataTable, unlike
         // the two-way checks in OnApplyClicked.
-        if (_sourcePage == SourcePage.TelemetryDataService)
+        if (_sourcePage == SourcePage.TelemetryChartView)
         {
             TelemetryDataService.DataUpdated += handler;
         }
@@ -396,7 +395,7 @@ public partial class ChartMenuModal : ContentPage
         finally
         {
             // Clean up event handler
-            if (_sourcePage == SourcePage.TelemetryDataService)
+            if (_sourcePage == SourcePage.TelemetryChartView)
             {
                 TelemetryDataService.DataUpdated -= handler;
             }
@@ -500,7 +499,7 @@ public partial class ChartMenuModal : ContentPage
                 // to the main thread.
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
-                    if (_sourcePage == SourcePage.TelemetryDataService)
+                    if (_sourcePage == SourcePage.TelemetryChartView)
                     {
                         TelemetryDataService.UpdateData(telemetryData);
                     }

@@ -34,6 +34,33 @@ namespace SolreTor.View.Controls
         /// </summary>
         private const string DataSourceIconData = "F1 M 19.5 9.84756257275467 C 19.5 10.046474952675155 19.42098293825984 10.237240960688405 19.280330657958984 10.377893244698184 C 19.13967837765813 10.518545528707962 18.948912374675274 10.59756259253176 18.75 10.59756259253176 L 16.890000343322754 10.59756259253176 C 16.7522792480886 10.59784904809653 16.617138370871544 10.56020919885635 16.49939489364624 10.488769330995948 C 16.381651416420937 10.417329463135546 16.285850912332535 10.314847484281687 16.22249937057495 10.192561895206605 L 15.472499370574951 8.692562570908182 L 13.544999599456787 13.530062555419262 C 13.480536717921495 13.682147889766954 13.367668602615595 13.808697682786034 13.223917007446289 13.890066513124038 C 13.080165412276983 13.971435343462042 12.913572650402784 14.00307146178814 12.75 13.980062853387818 C 12.582947764545679 13.959243387209064 12.427757922559977 13.88282734256066 12.309402465820312 13.763111477427671 C 12.191047009080648 13.643395612294682 12.11640837136656 13.487341301404285 12.097499370574951 13.320062034897532 L 11.25 6.202562018874328 L 9.494999885559082 17.45256231553068 C 9.467646673321724 17.62253729157545 9.382648352533579 17.777926694009395 9.254274845123291 17.892643446672732 C 9.125901337713003 18.00736019933607 8.961969327181578 18.074419577614247 8.790000200271606 18.082562446584355 C 8.61968133598566 18.087951501963634 8.452604603022337 18.03518056371046 8.31628131866455 17.932938094952075 C 8.179958034306765 17.83069562619369 8.082515990361571 17.68507748910692 8.040000200271606 17.520062431751537 L 6.247499942779541 10.620063108109218 L 0.75 10.620063108109218 C 0.5510876253247261 10.620063108109218 0.36032215878367424 10.541044613773908 0.2196698784828186 10.400392329764129 C 0.07901759818196297 10.25974004575435 3.3306690738754696e-16 10.068975468252612 0 9.870063088332127 C 0 9.671150708411643 0.07901759818196297 9.48038470039839 0.2196698784828186 9.339732416388612 C 0.36032215878367424 9.199080132378834 0.5510876253247261 9.120063068555037 0.75 9.120063068555037 L 6.6524999141693115 9.120063068555037 C 6.859595887362957 9.12059141646573 7.060590751469135 9.19022850712015 7.223623037338257 9.317937142986736 C 7.386655323207378 9.445645778853322 7.502396419644356 9.624117590949977 7.552499771118164 9.825062057177213 L 8.549999713897705 13.650062444142675 L 10.582500457763672 0.6300623136009783 C 10.611250799149275 0.45259334595382295 10.702792670577765 0.29135628067837765 10.840453147888184 0.17572147490025972 C 10.978113625198603 0.06008666912214179 11.152732662856579 -0.002251558207063315 11.332500457763672 0.00006216686397459507 C 11.5167590752244 -0.0012687596907069833 11.695059288293123 0.06527793952103571 11.833388328552246 0.18700749547679657 C 11.971717368811369 0.3087370514325574 12.060393654741347 0.4771297923377207 12.082500457763672 0.6600622857818317 L 13.237499713897705 10.200062067065758 L 14.66249942779541 6.577562028762873 C 14.71494079940021 6.441250397243968 14.806041665375233 6.323216791297738 14.924617767333984 6.237948582154864 C 15.043193869292736 6.15268037301199 15.184086252003908 6.103888521273996 15.330000400543213 6.097562473869219 C 15.473558116704226 6.092299916080464 15.615606240928173 6.128376144467617 15.739255428314209 6.201502009843691 C 15.862904615700245 6.274627875219765 15.962952693924308 6.38172683556761 16.02750062942505 6.510062627797771 L 17.354999542236328 9.09756255297758 L 18.75 9.09756255297758 C 18.948912374675274 9.09756255297758 19.13967837765813 9.176579616801376 19.280330657958984 9.317231900811155 C 19.42098293825984 9.457884184820934 19.5 9.648650192834186 19.5 9.84756257275467 Z";
 
+        private Button HistoricalButton;
+        private Button RealTimeButton;
+        private RadioButton HistoricalRadio;
+        private RadioButton RealTimeRadio;
+        private Picker RangePicker;
+        private Frame TimeRangeFrame;
+        private Button AvgButton;
+        private Button MinButton;
+        private Button MaxButton;
+        private Button SumButton;
+        private Button OneMinButton;
+        private Button FiveMinButton;
+        private Button FifteenMinButton;
+        private Button OneHourButton;
+        private Button SixHourButton;
+        private Picker AggregationPicker;
+        private Picker IntervalPicker;
+        private Grid AggregationIntervalGrid;
+        private Frame DataProcessingFrame;
+        private Button TelemetryButton;
+        private Button DeviceHealthButton;
+        private Picker TelemetryPicker;
+        private CheckBox SelectAllCheckbox;
+        private SearchBar PropertiesSearchBar;
+        private CollectionView PropertiesCollectionView;
+        private LoadingOverlay MyOverlay;
+
         private void InitializeComponent()
         {
             var sectionFrameStyle = new Style(typeof(Frame))
@@ -41,10 +68,10 @@ namespace SolreTor.View.Controls
                 Setters =
                 {
                     new Setter { Property = VisualElement.BackgroundColorProperty, Value = Colors.White },
-                    new Setter { Property = Frame.HasShadowProperty, Value = false },
-                    new Setter { Property = Frame.BorderColorProperty, Value = Colors.Transparent },
-                    new Setter { Property = Frame.CornerRadiusProperty, Value = 10f },
-                    new Setter { Property = Frame.PaddingProperty, Value = new Thickness(15d) },
+                    new Setter { Property = Microsoft.Maui.Controls.Frame.HasShadowProperty, Value = false },
+                    new Setter { Property = Microsoft.Maui.Controls.Frame.BorderColorProperty, Value = Colors.Transparent },
+                    new Setter { Property = Microsoft.Maui.Controls.Frame.CornerRadiusProperty, Value = 10f },
+                    new Setter { Property = Microsoft.Maui.Controls.Frame.PaddingProperty, Value = new Thickness(15d) },
                     new Setter { Property = Microsoft.Maui.Controls.View.MarginProperty, Value = new Thickness(15d, 0d) }
                 }
             };
@@ -199,7 +226,7 @@ namespace SolreTor.View.Controls
                                     Padding = new Thickness(2d),
                                     HasShadow = false,
                                     VerticalOptions = LayoutOptions.Center,
-                                    Content = new Path
+                                    Content = new Microsoft.Maui.Controls.Shapes.Path
                                     {
                                         Data = (Geometry)new PathGeometryConverter().ConvertFromInvariantString(DashboardIconData),
                                         Fill = Brush.White,
@@ -258,7 +285,7 @@ namespace SolreTor.View.Controls
                                     Padding = new Thickness(2d),
                                     HasShadow = false,
                                     VerticalOptions = LayoutOptions.Center,
-                                    Content = new Path
+                                    Content = new Microsoft.Maui.Controls.Shapes.Path
                                     {
                                         Data = (Geometry)new PathGeometryConverter().ConvertFromInvariantString(TimeRangeIconData),
                                         Fill = Brush.White,
@@ -284,7 +311,7 @@ namespace SolreTor.View.Controls
                                 Children =
                                 {
                                     RangePicker,
-                                    new Path
+                                    new Microsoft.Maui.Controls.Shapes.Path
                                     {
                                         Data = (Geometry)new PathGeometryConverter().ConvertFromInvariantString("M5,7 L10,12 L15,7"),
                                         Stroke = new SolidColorBrush(Color.FromArgb("#000000")),
@@ -352,7 +379,7 @@ namespace SolreTor.View.Controls
                                         Padding = new Thickness(2d),
                                         HasShadow = false,
                                         VerticalOptions = LayoutOptions.Center,
-                                        Content = new Path
+                                        Content = new Microsoft.Maui.Controls.Shapes.Path
                                         {
                                             Data = (Geometry)new PathGeometryConverter().ConvertFromInvariantString(DataProcessingIconData),
                                             Fill = Brush.White,
@@ -453,7 +480,7 @@ namespace SolreTor.View.Controls
                                     Padding = new Thickness(2d),
                                     HasShadow = false,
                                     VerticalOptions = LayoutOptions.Center,
-                                    Content = new Path
+                                    Content = new Microsoft.Maui.Controls.Shapes.Path
                                     {
                                         Data = (Geometry)new PathGeometryConverter().ConvertFromInvariantString(DataSourceIconData),
                                         Fill = Brush.White,
@@ -528,8 +555,7 @@ namespace SolreTor.View.Controls
                 }
             };
             PropertiesCollectionView.SetBinding(ItemsView.ItemsSourceProperty, new Binding("FilteredTelemetryItems", BindingMode.TwoWay));
-            var itemTemplateLoader = new TelemetryItemTemplateLoader { root = this };
-            PropertiesCollectionView.ItemTemplate = new DataTemplate(itemTemplateLoader.LoadDataTemplate);
+            PropertiesCollectionView.ItemTemplate = new DataTemplate(LoadPropertyItemTemplate);
 
             var propertiesLayout = new VerticalStackLayout
             {

@@ -1,4 +1,3 @@
-using UXDivers.Grial;
 using System;
 using System.Collections.Generic;
 

@@ -1,6 +1,4 @@
 using SolreTor.Services;
-using SolreTor.View.Trend;
-using SolreTor.Resources.Languages;
 namespace SolreTor.View.Controls;
 
 public partial class ChartMenuModal: ContentPage

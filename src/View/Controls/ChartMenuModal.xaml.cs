@@ -69,7 +69,7 @@ public partial class ChartMenuModal : ContentPage
         _selectedDevice = device ?? throw new ArgumentNullException(nameof(device));
         _sourcePage = sourcePage;
         // Initialize services
-        _restService = new RestService();
+        _restService = App.RestService;
 
         try
         {
@@ -175,7 +175,7 @@ public partial class ChartMenuModal : ContentPage
                 ? DashboardMode.RealTime
                 : DashboardMode.Historical;
 
-            SolreTor.IsChecked = _currentMode == DashboardMode.Historical;
+            HistoricalRadio.IsChecked = _currentMode == DashboardMode.Historical;
             RealTimeRadio.IsChecked = _currentMode == DashboardMode.RealTime;
 
             // Make sure range options match the mode
@@ -293,7 +293,7 @@ public partial class ChartMenuModal : ContentPage
         RealTimeButton.Style = Resources["ToggleButtonUnselected"] as Style;
 
         // Also update the radio button for compatibility
-        SolreTor.IsChecked = true;
+        HistoricalRadio.IsChecked = true;
     }
 
     private void OnRealTimeButtonClicked(object sender, EventArgs e)

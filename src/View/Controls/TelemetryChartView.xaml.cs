@@ -10,6 +10,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using Microsoft.Extensions.Logging;
+using SolreTor.Pages;
 
 namespace SolreTor.View.Controls
 {

@@ -5,6 +5,7 @@ using System.Collections.ObjectModel;
 using Microsoft.Maui.Controls;
 using SolreTor.Model;
 using SolreTor.View.Models;
+using SolreTor.Services;
 
 namespace SolreTor.View.Controls;
 
