@@ -363,7 +363,7 @@ public partial class ChartMenuModal : ContentPage
         // most once per second tolerates that delay.
         EventHandler handler = (s, e) => dataReceived = true;
 
-        // Any source other than TelemetryDataService is watched through TelemetryDataTable, unlike
+        // Any source other than the chart is watched through TelemetryDataTable, unlike
         // the two-way checks in OnApplyClicked.
         if (_sourcePage == SourcePage.TelemetryChartView)
         {
