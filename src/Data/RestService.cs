@@ -659,6 +659,49 @@ namespace SolreTor.Data
   
 
 
+        //Get all devices
+        public async Task<GetAllDevice> GetAllDeviceAsync(long pageNumber, int pageSize)
+        {
+            var operation_id = Guid.NewGuid().ToString();
+            string accessToken = Preferences.Get("accessToken", string.Empty);
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+            url = string.Format(SolreTor.Model.GetAllDevice.GetgetAllDevice(), pageNumber * pageSize, pageSize);
+            try
+            {
+                json = await client.GetStringAsync(url);
+                if (string.IsNullOrWhiteSpace(json))
+                    return null;
+
+                var result = JsonConvert.DeserializeObject<GetAllDevice>(json);
+                var memory = GC.GetTotalMemory(false);
+                logger.LogInformation($"Total memory allocated now: {memory} bytes,\nPhone Unique ID: {phone_uniqueId},\nOperation ID:{operation_id}");
+                return result;
+            }
+            catch (Exception ex)
+            {
+                var memory = GC.GetTotalMemory(false).ToString();
+                HandleException(operation_id, ex, memory);
+                return null;
+            }
+        }
+
+        //Device connection: Result.Telemetry is 1 WiFi, 2 GSM, 3 LoRa
+        public async Task<DeviceConnection> FetchSingleConnectionAsync(string url, string deviceName)
+        {
+            try
+            {
+                string accessToken = Preferences.Get("accessToken", string.Empty);
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+                var json = await client.GetStringAsync(url + "?deviceName=" + Uri.EscapeDataString(deviceName ?? string.Empty));
+                return JsonConvert.DeserializeObject<DeviceConnection>(json);
+            }
+            catch (Exception ex)
+            {
+                logger.LogError("Exception in FetchSingleConnectionAsync: " + ex.Message);
+                return null;
+            }
+        }
+
         /// <summary>
         /// Asks for one page of devices at a location. skip is a page index: page 3 with maxcount
         /// 20 gives SkipCount 60.

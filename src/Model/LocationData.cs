@@ -32,7 +32,7 @@ namespace SolreTor.Model
 
         public class ConnectionResult
         {
-            public object Telemetry { get; set; }
+            public int? Telemetry { get; set; }
         }
     }
 }
