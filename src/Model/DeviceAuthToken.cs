@@ -6,6 +6,6 @@ namespace SolreTor.Model
 
         public static string GetDeviceAuthTokenUrl() => ApiLinks.Api + "/api/services/app/Devices/GetDeviceAuthToken?deviceIdentity={0}&expiryInSeconds={1}";
 
-        public static string GetURIforUpdate() => ApiLinks.Api + "/api/services/app/Files/GetUriForUpdate?fileId={0}&expiryDate={1}";
+        public static string GetURIforUpdate() => ApiLinks.Api + "/api/services/app/File/GetUriForUpdate?fileId={0}&expiryDate={1}";
     }
 }

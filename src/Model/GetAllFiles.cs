@@ -5,7 +5,7 @@ namespace SolreTor.Model
         public FilesPage result { get; set; }
         public ApiError Error { get; set; }
 
-        public static string GetgetAllFiles() => ApiLinks.Api + "/api/services/app/Files/GetAll?DeviceId={0}&SkipCount={1}&MaxResultCount={2}";
+        public static string GetgetAllFiles() => ApiLinks.Api + "/api/services/app/File/GetAll?DeviceId={0}&SkipCount={1}&MaxResultCount={2}";
 
         public static string GetApiHostname() => ApiLinks.Api;
 
