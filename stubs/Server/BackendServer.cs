@@ -24,8 +24,10 @@ namespace SolreTor.Server
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             var data = new BackendData(Path.Combine(AppContext.BaseDirectory, "data.json"));
             builder.Services.AddSingleton(data);
+            builder.Services.AddSignalR();
             var app = builder.Build();
             MapApi(app, data);
+            app.MapHub<TelemetryHub>(TelemetryHub.Path);
             await app.StartAsync();
             return new BackendServer(app);
         }
