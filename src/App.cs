@@ -10,6 +10,7 @@ public class App : Application
     public App()
     {
         RestService = new RestService();
+        _ = GlobalBluetoothMonitor.Instance;
     }
 
     protected override Window CreateWindow(IActivationState activationState) =>

@@ -14,6 +14,7 @@ using Shiny.BluetoothLE;
 using System.Threading;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
+using CommunityToolkit.Mvvm.Messaging;
 
 namespace SolreTor.View;
 
@@ -390,7 +391,7 @@ public partial class BluetoothPage : ContentPage, IDisposable
                                 Preferences.Set("firmwareinfo", responseText);
                                 // The message is sent on the UI thread because this code runs on a
                                 // thread-pool thread.
-                                Dispatcher.Dispatch(() => MessagingCenter.Send(this, "FirmwareUpdated", responseText));
+                                Dispatcher.Dispatch(() => WeakReferenceMessenger.Default.Send(new SolreTor.Model.FirmwareUpdatedMessage { FirmwareInfo = responseText }));
                             }
                         }
                         catch (Exception bgEx)

@@ -1,4 +1,6 @@
+using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Maui.Storage;
+using SolreTor.Model;
 
 namespace SolreTor.View;
 
@@ -9,6 +11,7 @@ public partial class FirmwareInfo : ContentPage
     {
         InitializeComponent();
         LoadFirmwareInfo();
+        WeakReferenceMessenger.Default.Register<FirmwareInfo, FirmwareUpdatedMessage>(this, (page, message) => page.responseLabel.Text = message.FirmwareInfo);
     }
     
     private void LoadFirmwareInfo()

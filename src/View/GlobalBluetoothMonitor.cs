@@ -1,5 +1,6 @@
 using System;
 using Plugin.BLE;
+using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.Contracts;
 
 namespace SolreTor.View

@@ -9,4 +9,6 @@ public partial class MainPage : ContentPage
     }
 
     private async void OnFirmwareInfoClicked(object sender, EventArgs e) => await Navigation.PushAsync(new FirmwareInfo());
+
+    private async void OnBluetoothClicked(object sender, EventArgs e) => await Navigation.PushAsync(new BluetoothPage());
 }

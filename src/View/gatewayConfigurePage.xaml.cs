@@ -11,7 +11,6 @@ using Microsoft.Maui.Controls.PlatformConfiguration;
 using Microsoft.Maui.Storage;
 using Newtonsoft.Json.Linq;
 using SolreTor.Data;
-using SolreTor.Data.Model;
 using Plugin.BLE;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.Contracts;

@@ -1,0 +1,13 @@
+namespace SolreTor;
+
+/// <summary>Keeps the last Bluetooth state and device connection state the monitors report.</summary>
+public static class BluetoothStatusManager
+{
+    public static bool IsBluetoothOn { get; private set; }
+
+    public static bool IsDeviceConnected { get; private set; }
+
+    public static void NotifyBluetoothStateChanged(bool isOn) => IsBluetoothOn = isOn;
+
+    public static void NotifyDeviceConnectionChanged(bool isConnected) => IsDeviceConnected = isConnected;
+}
