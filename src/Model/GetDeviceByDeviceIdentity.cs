@@ -10,6 +10,7 @@ namespace SolreTor.Model
     {
         public long Id { get; set; }
         public string DeviceIdentity { get; set; }
+        public long? SiteLocationId { get; set; }
         public DeviceAuthentication Authentication { get; set; }
 
         public override string ToString() => DeviceIdentity;

@@ -9,14 +9,11 @@ using SolreTor.Model;
 using SolreTor.View.Models;
 using SolreTor.View.Controls;
 using System.Collections.ObjectModel;
-using Microcharts;
-using SkiaSharp;
+using SolreTor.Services;
 using Microsoft.Extensions.Logging;
 using System.Threading.Tasks;
 using CommunityToolkit.Maui.Views;
-using Shiny.BluetoothLE.Hosting;
 using Plugin.BLE.Abstractions.Contracts;
-using Microsoft.AppCenter.Analytics;
 using Newtonsoft.Json;
 using System.Net.Http.Json;
 using Microsoft.Maui.Storage;
@@ -233,7 +230,18 @@ namespace SolreTor.View {
             }
         }
 
-        public async void DownloadImages()
+        public ImageSource Image1Source { get; set; }
+        public ImageSource Image2Source { get; set; }
+        public ImageSource Image3Source { get; set; }
+
+        /// <summary>Centres the location card's map on the site and marks it with the site's title.</summary>
+        private void UpdateMapLocation(double latitude, double longitude)
+        {
+            GpsLocationView.SetMapLocation(latitude, longitude);
+            GpsLocationView.AddLocationMarker(latitude, longitude, _viewModel.LocationControlConfig.Title);
+        }
+
+        public async void DownloadConfiguredImages()
         {
             string operation_id = Guid.NewGuid().ToString();
             try {
@@ -286,6 +294,8 @@ namespace SolreTor.View {
             }
         }
 
+        private Task ReloadChartWithSavedSettings() => LoadChartData(_viewModel.SelectedRange, _viewModel.SelectedAggregation, false);
+
         protected override void OnAppearing() {
             base.OnAppearing();
             
@@ -293,7 +303,7 @@ namespace SolreTor.View {
                 !string.IsNullOrEmpty(_viewModel.SelectedAggregation))
             {
                 SafeDispatch(async () => {
-                    await LoadChartData(_viewModel.SelectedRange, _viewModel.SelectedAggregation, false);
+                    await ReloadChartWithSavedSettings();
                 }, nameof(ReloadChartWithSavedSettings));
 
             }

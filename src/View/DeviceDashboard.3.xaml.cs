@@ -14,7 +14,7 @@ using System.Diagnostics;
 using System.ComponentModel;
 using System.Linq;
 using SolreTor.ViewModel.Settings;
-using SolreTor.Constants;
+using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Maui.Views;
 using CommunityToolkit.Maui.Extensions;
 using System.Threading;
@@ -70,6 +70,19 @@ public partial class DeviceDashboard : ContentPage
             }
         }
     }
+    public Models.DeviceListModel Device { get; set; }
+    public bool IsBTconnected { get; set; }
+    public string MessageText { get; set; }
+    public string Text { get; set; }
+    public int PageIndex { get; set; }
+
+    private DeviceInfoViewModel deviceInfoViewModel;
+    private TempSensordataViewModel tempSensordataViewModel;
+    private BatteryViewModel batteryViewModel;
+    private DriverViewModel driverViewModel;
+    private FluidPressureViewModel fluidPressureViewModel;
+    private MCUViewModel mcuViewModel;
+    private DashBoardActionsViewModel dashBoardActionsViewModel;
     #endregion
 
     #region Constructor
@@ -243,11 +256,11 @@ public partial class DeviceDashboard : ContentPage
     #endregion
 
     #region OnAppearing
-    protected override void OnAppearing()
+    private void BindBluetoothCards()
     {
         Init();
-        // Binding contexts are reassigned on every appearance; Init first binds DeviceInfoCard to
-        // the initials model, and that binding is then replaced by the device info view model.
+        // Init first binds DeviceInfoCard to the initials model, and that binding is then replaced
+        // by the device info view model.
         deviceInfoViewModel = DeviceInfoViewModel.Instance;
         DeviceInfoCard.BindingContext = deviceInfoViewModel;
         tempSensordataViewModel = TempSensordataViewModel.Instance;
@@ -386,6 +399,13 @@ public partial class DeviceDashboard : ContentPage
     #endregion
 
     #region Functions
+    private void CloseChartMenu() => ChartMenuPopup.IsVisible = false;
+
+    /// <summary>Nothing to choose: the notifications stay in PostNotification's list.</summary>
+    private void SetupNotificationSelection()
+    {
+    }
+
     private void Init()
     {
         var item = TelemetryDataStore.SelectedDevice;
@@ -444,6 +464,17 @@ public partial class DeviceDashboard : ContentPage
     private CarouselView ImageCarousel;
     private IndicatorView indicator;
     private LoadingOverlay MyOverlay;
+    // Named elements of the Bluetooth cards; the layout above does not place them.
+    private Frame TempSensordataCard = new Frame();
+    private Frame BatteryCard = new Frame();
+    private Frame DriverCard = new Frame();
+    private Frame FluidPressureCard = new Frame();
+    private Frame McuCard = new Frame();
+    private Button SendCommandBtn = new Button();
+    private BoxView bottomEmptyView = new BoxView();
+    private Image ConnectionTypeImage = new Image();
+    private Label Connection = new Label();
+    private Label ConnectionType = new Label();
 
     private void InitializeComponent()
     {
@@ -527,7 +558,7 @@ public partial class DeviceDashboard : ContentPage
         bleActionStack.Add(new Label { Text = "Bluetooth Action", TextColor = Colors.White, FontAttributes = FontAttributes.Bold, FontSize = 12, HorizontalOptions = LayoutOptions.Center });
         var bleActionCard = new Frame { BackgroundColor = primaryColor, CornerRadius = 10, Padding = new Thickness(15), HasShadow = true, HeightRequest = 97, WidthRequest = 100, Content = bleActionStack };
         var bleTurnOnTap = new TapGestureRecognizer();
-        bleTurnOnTap.Tapped += onBleTurnOnClicked;
+        bleTurnOnTap.Tapped += (sender, e) => onBleTurnOnClicked(sender, (EventArgs)e);
         bleActionCard.GestureRecognizers.Add(bleTurnOnTap);
 
         var statusGrid = new Grid
@@ -597,6 +628,7 @@ public partial class DeviceDashboard : ContentPage
             }
         };
         TelemetryCarousel.SetBinding(ItemsView.ItemsSourceProperty, "TelemetryItems");
+        TelemetryCarousel.ItemTemplate = CreateReadingTemplate();
 
         var nextButton = new ImageButton
         {
@@ -745,6 +777,7 @@ public partial class DeviceDashboard : ContentPage
         // Telemetry chart and grid
         TelemetryChart = new TelemetryChartView { Margin = new Thickness(0, 10, 0, 10) };
         TelemetryChart.SetBinding(VisualElement.IsVisibleProperty, "HasTelemetryItems");
+        TelemetryChart.ChartMenuRequested += OnTelemetryChartMenuRequested;
 
         TelemetryGrid = new TelemetryDataGrid();
         var telemetryGridCard = new Frame { BackgroundColor = Colors.White, BorderColor = cardBorderColor, HasShadow = true, CornerRadius = 10, Padding = new Thickness(0), Content = TelemetryGrid };
@@ -769,6 +802,7 @@ public partial class DeviceDashboard : ContentPage
             VerticalOptions = LayoutOptions.CenterAndExpand
         };
         ImageCarousel.SetBinding(ItemsView.ItemsSourceProperty, "imagesCollection");
+        ImageCarousel.ItemTemplate = new DataTemplate(new fo().LoadDataTemplate);
         var imageStack = new StackLayout();
         imageStack.Add(new Label
         {

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.ApplicationModel; // MainThread
 using Microsoft.Maui.Storage;
-using SolreTor.View.Components;
 using SolreTor.Model;
 using Microsoft.Extensions.Logging;
 using System.Net.Http.Headers;

@@ -3,16 +3,13 @@ using System.Linq;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
-using Thirdparty_library_net.Connection;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Maui.Storage;
-using Microsoft.AppCenter.Analytics;
 using SolreTor.View;
 using Microsoft.AspNetCore.SignalR.Client;
-using Microfluidics_PhenyNovaKit;
 using CommunityToolkit.Maui.Extensions;
 
 namespace SolreTor.View
@@ -24,11 +21,11 @@ namespace SolreTor.View
         /// observed by any caller. The popup stays open until the load completes, and stays visible
         /// if the load throws.
         /// </summary>
-        private async void OnChartMenuClicked(object sender, EventArgs e)
+        private async void OnChartMenuApplyClicked(object sender, EventArgs e)
         {
             // Read selected settings from pickers
-            var rangePicker = (Picker)FindByName("RangePicker");
-            var aggPicker = (Picker)FindByName("AggregationPicker");
+            var rangePicker = RangePicker;
+            var aggPicker = AggregationPicker;
             // A missing picker or no selection falls back to "Last 5 minutes" and "AVG", so both
             // the save and the load always get non-null strings.
             var savedRange = rangePicker?.SelectedItem?.ToString() ?? "Last 5 minutes";

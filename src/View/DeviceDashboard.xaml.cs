@@ -4,7 +4,7 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
 using SolreTor.Data;
 using SolreTor.Model;
-using SolreTor.Model.TelemetryData;
+using SolreTor.Services;
 using SolreTor.View.Controls;
 using SolreTor.View.Models;
 using Microsoft.Maui.Graphics;
@@ -50,7 +50,6 @@ public partial class DeviceDashboard : ContentPage
             _selectedDevice = selectedDevice;
             TelemetryChart.Device = selectedDevice;
             TelemetryGrid.Device = selectedDevice;
-            LoadLocationDataAsync();
             DownloadImages();
             // Get the logger with error handling
             try
@@ -74,17 +73,19 @@ public partial class DeviceDashboard : ContentPage
             {
                 throw new InvalidOperationException("Could not initialize view model", vmEx);
             }
+            LoadLocationDataAsync();
 
             // Create REST service with error handling
             try
             {
-                _restService = new RestService();
+                _restService = App.RestService;
             }
             catch (Exception restEx)
             {
                 throw new InvalidOperationException("Could not initialize REST service", restEx);
             }
 
+            BindBluetoothCards();
             // Initialize components in UI thread
             BindingContext = _viewModel;
 
@@ -388,8 +389,8 @@ public partial class DeviceDashboard : ContentPage
             var savedAggregation = settings.Aggregation;
 
             // Update UI pickers to match saved settings (without triggering selection events)
-            var rangePicker = FindByName<Picker>("RangePicker");
-            var aggregationPicker = FindByName<Picker>("AggregationPicker");
+            var rangePicker = RangePicker;
+            var aggregationPicker = AggregationPicker;
 
             // Only update if different to avoid unnecessary events
             if (rangePicker != null)

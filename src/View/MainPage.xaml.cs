@@ -13,4 +13,15 @@ public partial class MainPage : ContentPage
     private async void OnLogoutClicked(object sender, EventArgs e) => await App.RestService.Logout();
 
     private async void OnBluetoothClicked(object sender, EventArgs e) => await Navigation.PushAsync(new BluetoothPage());
+
+    private async void OnDashboardClicked(object sender, EventArgs e)
+    {
+        var deviceIdentity = Preferences.Get("DeviceIdentity", string.Empty);
+        if (string.IsNullOrEmpty(deviceIdentity))
+            await DisplayAlert("Dashboard", "Choose a device in the device list first.", "OK");
+        else
+            await Navigation.PushAsync(new DeviceDashboard(new Models.DeviceListModel { Id = Preferences.Get("DeviceId", 0L), DeviceName = deviceIdentity }));
+    }
+
+    private async void OnPortalClicked(object sender, EventArgs e) => await Navigation.PushAsync(new Dashboard());
 }

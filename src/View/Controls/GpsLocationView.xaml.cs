@@ -258,4 +258,30 @@ public partial class GpsLocationView : ContentView
 		var operationsPopup = new CustomPopup("Error: " + ex.Message + "\nOperation ID: " + operation_id, true);
 		_ = Application.Current.MainPage.ShowPopupAsync(operationsPopup);
 	}
+
+	/// <summary>The map's markers (the last one is drawn) and its other elements.</summary>
+	public MapItems Map { get; } = new MapItems();
+
+	public class MapItems
+	{
+		public List<LocationDetails> Pins { get; } = new List<LocationDetails>();
+		public List<object> MapElements { get; } = new List<object>();
+	}
+
+	/// <summary>Centres the map on the coordinates.</summary>
+	public void SetMapLocation(double? latitude, double? longitude)
+	{
+		currentLatitude = latitude.Value;
+		currentLongitude = longitude.Value;
+		UpdateMap();
+	}
+
+	/// <summary>Puts a marker with its label at the coordinates and titles the card with the label.</summary>
+	public void AddLocationMarker(double? latitude, double? longitude, string label)
+	{
+		Map.Pins.Add(new LocationDetails { Title = label, Location = new GeoPoint { Latitude = latitude.Value, Longitude = longitude.Value } });
+		currentTitle = label ?? "";
+		TitleLabel.Text = currentTitle;
+		SetMapLocation(latitude, longitude);
+	}
 }

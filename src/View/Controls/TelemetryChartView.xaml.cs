@@ -20,6 +20,8 @@ namespace SolreTor.View.Controls
         public string KeyValue { get; set; }
         public DeviceListModel Device { get; set; }
         public ObservableCollection<TelemetryDataPoint> TelemetryData { get; set; } = new ObservableCollection<TelemetryDataPoint>();
+        /// <summary>The points charted; setting them redraws the chart.</summary>
+        public ObservableCollection<TelemetryDataPoint> ChartData { get => TelemetryData; set => UpdateData(value); }
 
         private string _currentChartType = "line";
         private double _zoomLevel = 1.0;

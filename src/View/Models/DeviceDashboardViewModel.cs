@@ -111,6 +111,12 @@ namespace SolreTor.View.Models
 
         }
 
+        /// <summary>Where the location card puts its map and what it titles it.</summary>
+        public MapLocation LocationControlConfig { get; private set; } = new MapLocation();
+        public bool HasValidLocation { get; private set; }
+        /// <summary>Three image URLs for the dashboard's fixed images.</summary>
+        public ImageUrls ImageUrlConfig { get; set; }
+
         private readonly ILogger<DeviceDashboardViewModel> logger;
 
         public DeviceDashboardViewModel()
@@ -175,6 +181,15 @@ namespace SolreTor.View.Models
             }
         }
 
+
+        /// <summary>Loads the site of the stored device (DeviceId) and keeps its title and coordinates.</summary>
+        public async Task LoadLocationAsync()
+        {
+            var device = await App.RestService.GetDeviceByIdAsync(Preferences.Get("DeviceId", 0L));
+            var site = device?.result?.SiteLocationId is long siteId ? (await App.RestService.GetLocationDataAsync((int)siteId))?.SiteLocationDetails : null;
+            HasValidLocation = site?.Location != null;
+            LocationControlConfig = new MapLocation { Title = site?.Title, Latitude = site?.Location?.Latitude ?? 0, Longitude = site?.Location?.Longitude ?? 0 };
+        }
 
         public async Task ProcessTelemetryData(TelemetryResponse telemetryData)
         {
@@ -297,5 +312,19 @@ namespace SolreTor.View.Models
         {
             PropertyChanged?.Invoke(this, new(propertyName));
         }
+    }
+
+    public class MapLocation
+    {
+        public string Title { get; set; }
+        public double Latitude { get; set; }
+        public double Longitude { get; set; }
+    }
+
+    public class ImageUrls
+    {
+        public string PropertyValue1 { get; set; }
+        public string PropertyValue2 { get; set; }
+        public string PropertyValue3 { get; set; }
     }
 }
