@@ -88,6 +88,7 @@ public sealed class HeadlessHost : IDisposable
     public Task RunAsync(Action action) => Ui.RunAsync(action);
     public Task<T> RunAsync<T>(Func<T> func) => Ui.RunAsync(func);
     public Task RunAsync(Func<Task> func) => Ui.RunAsync(func);
+    public Task<T> RunAsync<T>(Func<Task<T>> func) => Ui.RunAsync(func);
 
     /// <summary>Queues the reply to the next alert, action sheet or prompt.</summary>
     public void Answer(string reply)
