@@ -47,3 +47,9 @@ sealed class FontNamedSizes : Microsoft.Maui.Controls.Internals.IFontNamedSizeSe
         _ => 14,
     };
 }
+
+/// <summary>Gives the Application the host's MauiContext: MAUI finds its animation manager through it for a view not yet on a shown page.</summary>
+sealed class AppHandler() : ElementHandler<IApplication, object>(ElementMapper)
+{
+    protected override object CreatePlatformElement() => new();
+}

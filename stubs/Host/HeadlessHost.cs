@@ -43,6 +43,9 @@ public sealed class HeadlessHost : IDisposable
         var app = MauiProgram.CreateMauiApp();
         context = new MauiContext(new Services(app.Services, this));
         var application = (IApplication)app.Services.GetRequiredService<IApplication>();
+        var appHandler = new AppHandler();
+        appHandler.SetMauiContext(context);
+        ((Application)application).Handler = appHandler;
         window = (Window)application.CreateWindow(null);
         var handler = new WindowHandler();
         handler.SetMauiContext(context);
