@@ -11,5 +11,6 @@ public partial class MainPage : ContentPage
     private async void OnFirmwareInfoClicked(object sender, EventArgs e) => await Navigation.PushAsync(new FirmwareInfo());
 
     private async void OnBluetoothClicked(object sender, EventArgs e) => await Navigation.PushAsync(new BluetoothPage());
+    private async void OnDevicesClicked(object sender, EventArgs e) => await Navigation.PushAsync(new DeviceList());
     private async void OnLogoutClicked(object sender, EventArgs e) => await App.RestService.Logout();
 }
