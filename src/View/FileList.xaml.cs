@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Graphics.Text;
-using SolreTor.Helpers;
 using SolreTor.Model;
 namespace SolreTor.View;
 

@@ -11,5 +11,8 @@ public partial class MainPage : ContentPage
     private async void OnFirmwareInfoClicked(object sender, EventArgs e) => await Navigation.PushAsync(new FirmwareInfo());
 
     private async void OnBluetoothClicked(object sender, EventArgs e) => await Navigation.PushAsync(new BluetoothPage());
+
     private async void OnLogoutClicked(object sender, EventArgs e) => await App.RestService.Logout();
+
+    private async void OnCopyConfigurationClicked(object sender, EventArgs e) => await Navigation.PushAsync(new NavigatePage());
 }

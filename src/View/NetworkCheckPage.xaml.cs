@@ -1,6 +1,5 @@
 using Plugin.BLE.Abstractions.Contracts;
 using System.Text;
-using ZXing.Net.Maui;
 using Plugin.BLE;
 
 
