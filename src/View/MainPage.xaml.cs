@@ -16,5 +16,7 @@ public partial class MainPage : ContentPage
 
     private async void OnCopyConfigurationClicked(object sender, EventArgs e) => await Navigation.PushAsync(new NavigatePage());
 
+    private async void OnScanQrCodeClicked(object sender, EventArgs e) => await Navigation.PushAsync(new scanPage());
+
     private async void OnDevicesClicked(object sender, EventArgs e) => await Navigation.PushAsync(new DeviceList());
 }

@@ -317,6 +317,7 @@ namespace SolreTor.View
                             return;
                         }
 
+                        Preferences.Set("deviceConnected", deviceName);
                         StatusLabel.Text = "QR code matched! Navigating...";
                         await Navigation.PushAsync(new UnMappedDeviceList());
                     }

@@ -1,3 +1,4 @@
+using System.Net.Http.Headers;
 using Microsoft.Maui.Storage;
 using SolreTor.Host;
 using SolreTor.Server;
@@ -18,6 +19,69 @@ public class CloudDeviceTests
         await host.TapAsync("Log in");
         await host.WaitUntilAsync(() => Preferences.ContainsKey("accessToken") && host.CurrentPage is MainPage);
         return host;
+    }
+
+    /// <summary>Logs in, connects to the simulated controller over Bluetooth and opens the QR scan with the camera seeing <paramref name="code"/>.</summary>
+    static async Task<HeadlessHost> ScanPageAsync(BackendServer server, string code)
+    {
+        Environment.SetEnvironmentVariable("SOLRETOR_QR_CODE", code);
+        var host = await LoggedInAsync(server);
+        await host.TapAsync("Bluetooth");
+        await host.WaitForPageAsync<BluetoothPage>();
+        await host.TapAsync("Scan for available devices");
+        await host.WaitUntilAsync(() => host.Texts().Any(t => t.Contains("PCB2V6-3C71BF9A12F4")));
+        host.Answer("PCB2V6");
+        await host.PickAsync("lv", "PCB2V6-3C71BF9A12F4");
+        await host.WaitUntilAsync(() => host.CurrentPage is MainPage && host.Alerts.Any(a => a.Contains("Connected Successfully")));
+        await host.TapAsync("Scan QR code");
+        await host.WaitForPageAsync<scanPage>();
+        await host.WaitUntilAsync(() => host.Texts().Contains("Ready to scan - Click 'Start Scanning' button"));
+        return host;
+    }
+
+    [Fact]
+    public async Task ScanningTheConnectedDevicesCodeOpensTheUnmappedDevices()
+    {
+        await using var server = await BackendServer.StartAsync();
+        using var host = await ScanPageAsync(server, "PCB2V6-3C71BF9A12F4");
+        await host.TapAsync("Start Scanning");
+        await host.WaitForPageAsync<UnMappedDeviceList>();
+        await host.WaitUntilAsync(() => host.Texts().Any(t => t.Contains("SLT-200001")));
+        Assert.Equal("3C71BF9A12F4", Preferences.Get("deviceUid", null));
+    }
+
+    [Fact]
+    public async Task ScanningAnotherDevicesCodeIsRefused()
+    {
+        await using var server = await BackendServer.StartAsync();
+        using var host = await ScanPageAsync(server, "PCB2V6-AABBCCDDEEFF");
+        await host.TapAsync("Start Scanning");
+        await host.WaitUntilAsync(() => host.Texts().Contains("Device mismatch - Ready to scan again"));
+        Assert.Contains(host.Alerts, a => a.StartsWith("Device Mismatch | Scanned UID: AABBCCDDEEFF"));
+        Assert.IsType<scanPage>(host.CurrentPage);
+    }
+
+    [Fact]
+    public async Task MappingAnUnmappedDeviceStoresItsKeyAndOpensConfigurePage()
+    {
+        await using var server = await BackendServer.StartAsync();
+        using var host = await ScanPageAsync(server, "PCB2V6-3C71BF9A12F4");
+        await host.TapAsync("Start Scanning");
+        await host.WaitForPageAsync<UnMappedDeviceList>();
+        await host.WaitUntilAsync(() => host.Texts().Any(t => t.Contains("SLT-200001")));
+
+        host.Answer("Yes");
+        await host.PickAsync("lv", "SLT-200001");
+        await host.WaitForPageAsync<ConfigurePage>();
+        Assert.Contains("Info | Device Mapped Successfully | OK", host.Alerts);
+        Assert.Equal("u39dBj/TyahZw04HNnI6Wh5efdQn/7OTGPWrct/twNA=", Preferences.Get("primaryKey", null));
+        Assert.Equal("SLT-200001", Preferences.Get("Device", null));
+
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Preferences.Get("accessToken", null));
+        var device = await http.GetStringAsync(server.Url + "/api/services/app/Devices/GetDeviceByIdentity?deviceIdentity=SLT-200001");
+        Assert.Contains("\"mapped\":true", device);
+        Assert.Contains("\"serialKey\":\"3C71BF9A12F4\"", device);
     }
 
     [Fact]
