@@ -163,7 +163,9 @@ public sealed class HeadlessHost : IDisposable
             case ListView list:
                 var rows = Rows(list, list.ItemTemplate, list.ItemsSource);
                 var index = rows.FindIndex(r => r.text.Contains(item));
-                list.NotifyRowTapped(index, (Cell)list.ItemTemplate?.CreateContent() ?? new TextCell());
+                var cell = (Cell)list.ItemTemplate?.CreateContent() ?? new TextCell();
+                cell.BindingContext = rows[index].item;
+                list.NotifyRowTapped(index, cell);
                 break;
             default:
                 throw new InvalidOperationException(name + " is not a picker or a list");
@@ -288,6 +290,7 @@ public sealed class HeadlessHost : IDisposable
         Button b => b.Text,
         InputView i => i.Placeholder,
         Label l => l.Text,
+        Image i => (i.Source as FileImageSource)?.File,
         _ => Walk(e).OfType<Label>().FirstOrDefault()?.Text,
     };
 
