@@ -43,6 +43,9 @@ public sealed class HeadlessHost : IDisposable
         var app = MauiProgram.CreateMauiApp();
         context = new MauiContext(new Services(app.Services, this));
         var application = (IApplication)app.Services.GetRequiredService<IApplication>();
+        var appHandler = new AppHandler();
+        appHandler.SetMauiContext(context);
+        ((Application)application).Handler = appHandler;
         window = (Window)application.CreateWindow(null);
         var handler = new WindowHandler();
         handler.SetMauiContext(context);
@@ -88,6 +91,7 @@ public sealed class HeadlessHost : IDisposable
     public Task RunAsync(Action action) => Ui.RunAsync(action);
     public Task<T> RunAsync<T>(Func<T> func) => Ui.RunAsync(func);
     public Task RunAsync(Func<Task> func) => Ui.RunAsync(func);
+    public Task<T> RunAsync<T>(Func<Task<T>> func) => Ui.RunAsync(func);
 
     /// <summary>Queues the reply to the next alert, action sheet or prompt.</summary>
     public void Answer(string reply)
@@ -163,7 +167,9 @@ public sealed class HeadlessHost : IDisposable
             case ListView list:
                 var rows = Rows(list, list.ItemTemplate, list.ItemsSource);
                 var index = rows.FindIndex(r => r.text.Contains(item));
-                list.NotifyRowTapped(index, (Cell)list.ItemTemplate?.CreateContent() ?? new TextCell());
+                var cell = (Cell)list.ItemTemplate?.CreateContent() ?? new TextCell();
+                cell.BindingContext = rows[index].item;
+                list.NotifyRowTapped(index, cell);
                 break;
             default:
                 throw new InvalidOperationException(name + " is not a picker or a list");
@@ -288,6 +294,7 @@ public sealed class HeadlessHost : IDisposable
         Button b => b.Text,
         InputView i => i.Placeholder,
         Label l => l.Text,
+        Image i => (i.Source as FileImageSource)?.File,
         _ => Walk(e).OfType<Label>().FirstOrDefault()?.Text,
     };
 
