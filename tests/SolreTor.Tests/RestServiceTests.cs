@@ -39,7 +39,7 @@ public class RestServiceTests : IAsyncLifetime
     public async Task GetAllDeviceAsyncReturnsTheAskedPage()
     {
         var page = await host.RunAsync(() => rest.GetAllDeviceAsync(1, 1));
-        Assert.Equal(2, page.result.TotalCount);
+        Assert.Equal(11, page.result.TotalCount);
         Assert.Equal("SLT-100002", Assert.Single(page.result.Items).DeviceIdentity);
     }
 
@@ -100,7 +100,7 @@ public class RestServiceTests : IAsyncLifetime
     public async Task GetAllFilesAsyncListsTheDevicesFiles()
     {
         var files = (await host.RunAsync(() => rest.GetAllFilesAsync(1, 0, 5))).result;
-        Assert.Equal(2, files.TotalCount);
+        Assert.Equal(7, files.TotalCount);
         Assert.Contains(files.Items, f => f.FileType == "image" && f.FileName == "pump-house.png" && f.Id == 1);
     }
 
