@@ -16,10 +16,10 @@ public class DeviceSetupTests
 
     /// <summary>
     /// Logs in on LoginPage, connects the controller and stores what BluetoothPage stores, chooses
-    /// device 1 as DeviceList does (its prefs and its listing call, which gives the shared client
-    /// its token), then opens "Copy configuration".
+    /// the cloud device as DeviceList does (its prefs and its listing call, which gives the shared
+    /// client its token), then opens "Copy configuration".
     /// </summary>
-    async Task<HeadlessHost> OpenNavigatePageAsync(BackendServer server)
+    async Task<HeadlessHost> OpenNavigatePageAsync(BackendServer server, long deviceId = 1, string deviceIdentity = "SLT-100001")
     {
         Preferences.Clear();
         Adapter.Reset();
@@ -35,8 +35,8 @@ public class DeviceSetupTests
         controller = await Adapter.ConnectToKnownDeviceAsync(ControllerId);
         Preferences.Set("DEVICE_ID", controller.Id.ToString());
         Preferences.Set("DEVICE_NAME", controller.Name);
-        Preferences.Set("DeviceId", 1L);
-        Preferences.Set("DeviceIdentity", "SLT-100001");
+        Preferences.Set("DeviceId", deviceId);
+        Preferences.Set("DeviceIdentity", deviceIdentity);
         await host.RunAsync(async () => { await App.RestService.GetAllDeviceAsync(0, 5); });
 
         await host.TapAsync("Copy configuration");
@@ -177,15 +177,15 @@ public class DeviceSetupTests
     public async Task FileListPagesTheFilesAndTheChosenOtaUrlIsWrittenByConfigurePage()
     {
         await using var server = await BackendServer.StartAsync();
-        using var host = await OpenNavigatePageAsync(server);
+        using var host = await OpenNavigatePageAsync(server, 2, "SLT-100002");
 
         await host.TapAsync("OTA");
         await host.WaitForPageAsync<FileList>();
-        await host.WaitUntilAsync(() => host.Texts().Contains("controller-v2.2.1.bin 6"));
-        Assert.Equal(new[] { "pump-house.png 1", "controller-v2.1.0.bin 2", "controller-v2.1.1.bin 4", "controller-v2.2.0.bin 5", "controller-v2.2.1.bin 6" },
-            host.Texts().Where(t => t.Contains(".bin ") || t.Contains(".png ")));
+        await host.WaitUntilAsync(() => host.Texts().Contains("controller-v2.3.0.bin 7"));
+        Assert.Equal(new[] { "controller-v2.0.3.bin 3", "controller-v2.1.1.bin 4", "controller-v2.2.0.bin 5", "controller-v2.2.1.bin 6", "controller-v2.3.0.bin 7" },
+            host.Texts().Where(t => t.Contains(".bin ")));
         await host.TapAsync("next.png");
-        await host.WaitUntilAsync(() => host.Texts().Contains("controller-v2.3.1.bin 8") && !host.Texts().Contains("pump-house.png 1"));
+        await host.WaitUntilAsync(() => host.Texts().Contains("controller-v2.3.1.bin 8") && !host.Texts().Contains("controller-v2.0.3.bin 3"));
 
         await host.PickAsync("fv", "controller-v2.3.1.bin");
         await host.WaitUntilAsync(() => host.Alerts.Contains("OTA detail | OTA url Copied | Ok"));
