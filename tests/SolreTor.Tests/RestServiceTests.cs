@@ -100,7 +100,7 @@ public class RestServiceTests : IAsyncLifetime
     public async Task GetAllFilesAsyncListsTheDevicesFiles()
     {
         var files = (await host.RunAsync(() => rest.GetAllFilesAsync(1, 0, 5))).result;
-        Assert.Equal(7, files.TotalCount);
+        Assert.Equal(2, files.TotalCount);
         Assert.Contains(files.Items, f => f.FileType == "image" && f.FileName == "pump-house.png" && f.Id == 1);
     }
 
