@@ -210,7 +210,7 @@ public sealed class HeadlessHost : IDisposable
     static List<string> Collect(Element root)
     {
         var texts = new List<string>();
-        foreach (var e in Walk(root))
+        foreach (var e in Walk(root, intoLists: false))
         {
             switch (e)
             {
@@ -228,13 +228,15 @@ public sealed class HeadlessHost : IDisposable
         return texts;
     }
 
-    static IEnumerable<Element> Walk(Element root)
+    static IEnumerable<Element> Walk(Element root, bool intoLists = true)
     {
         if (root is VisualElement { IsVisible: false })
             yield break;
         yield return root;
+        if (!intoLists && root is ItemsView or ListView)
+            yield break; // their rows are read from the items (Rows)
         foreach (var child in ((IVisualTreeElement)root).GetVisualChildren().OfType<Element>())
-            foreach (var e in Walk(child))
+            foreach (var e in Walk(child, intoLists))
                 yield return e;
     }
 
