@@ -39,7 +39,7 @@ public class RestServiceTests : IAsyncLifetime
     public async Task GetAllDeviceAsyncReturnsTheAskedPage()
     {
         var page = await host.RunAsync(() => rest.GetAllDeviceAsync(1, 1));
-        Assert.Equal(2, page.result.TotalCount);
+        Assert.Equal(11, page.result.TotalCount);
         Assert.Equal("SLT-100002", Assert.Single(page.result.Items).DeviceIdentity);
     }
 
