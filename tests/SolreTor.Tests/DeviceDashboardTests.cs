@@ -11,7 +11,7 @@ public class DeviceDashboardTests
 {
     private const string TemperatureTile = "21.13 °C temperature"; // AVG of the last 5 minutes
 
-    /// <summary>Logs in and stores the device as DeviceList does when it is chosen, then opens its dashboard.</summary>
+    /// <summary>Logs in, chooses the device in DeviceList and opens its dashboard from MainPage.</summary>
     private static async Task<HeadlessHost> LogInAndOpenDashboardAsync(BackendServer server, string savedChartSettings = null)
     {
         Preferences.Clear();
@@ -25,9 +25,11 @@ public class DeviceDashboardTests
         await host.TypeAsync("Password", "123qwe");
         await host.TapAsync("Log in");
         await host.WaitForPageAsync<MainPage>();
-        await host.RunAsync(() => App.RestService.GetAllDeviceAsync(0, 10)); // DeviceList's list load
-        Preferences.Set("DeviceId", 1L);
-        Preferences.Set("DeviceIdentity", "SLT-100001");
+        await host.TapAsync("Devices");
+        await host.WaitForPageAsync<DeviceList>();
+        await host.WaitUntilAsync(() => host.Texts().Contains("(1/2)"));
+        await host.PickAsync("lv", "SLT-100001");
+        await host.WaitForPageAsync<MainPage>();
         await OpenDashboardAsync(host);
         return host;
     }
@@ -105,6 +107,8 @@ public class DeviceDashboardTests
         await host.WaitUntilAsync(() => chart.TelemetryData.Count == 5 && grid.TelemetryGridData.Count == 5);
         Assert.All(chart.TelemetryData, p => Assert.Equal("ph", p.PropertyName));
         Assert.Equal(new[] { "ph" }, grid.DynamicHeaders);
+        Preferences.Set("ChartSettingsData", "{}"); // ChartMenuModal keeps what it last read; let it read none
+        ChartMenuModal.HasSavedSettings("SLT-100001");
     }
 
     [Fact]
