@@ -15,7 +15,7 @@ public class LoginTests
         return host;
     }
 
-    private static async Task LogInAsync(HeadlessHost host, string password)
+    internal static async Task LogInAsync(HeadlessHost host, string password)
     {
         await host.TypeAsync("TenancyName", "Default");
         await host.TypeAsync("UserName", "admin");
