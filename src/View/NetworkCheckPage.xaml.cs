@@ -1,5 +1,6 @@
 using Plugin.BLE.Abstractions.Contracts;
 using System.Text;
+using ZXing.Net.Maui;
 using Plugin.BLE;
 
 

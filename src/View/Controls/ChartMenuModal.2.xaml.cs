@@ -1,5 +1,6 @@
 using System.Text.Json;
 using CommunityToolkit.Maui.Views;
+using Microsoft.Azure.Devices;
 using Microsoft.Extensions.Logging;
 using SolreTor.Data;
 using SolreTor.Model;

@@ -2,6 +2,8 @@ using CommunityToolkit.Maui.Views;
 using Newtonsoft.Json;
 using SolreTor.Model;
 using Microsoft.Extensions.Logging;
+using Microsoft.Azure.Amqp;
+using Microsoft.Azure.Amqp.Encoding;
 
 namespace SolreTor.View.Controls;
 
