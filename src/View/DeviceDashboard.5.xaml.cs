@@ -8,6 +8,7 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Maui.Storage;
+using Microsoft.AppCenter.Analytics;
 using SolreTor.View;
 using Microsoft.AspNetCore.SignalR.Client;
 using CommunityToolkit.Maui.Extensions;
