@@ -15,7 +15,7 @@ public class TelemetryTests
 
     static async Task<HeadlessHost> StartLoggedInAsync(BackendServer server)
     {
-        Preferences.Remove("ChartSettingsData");
+        Preferences.Set("ChartSettingsData", "{}"); // ChartMenuModal keeps what it last read: let it read none
         var host = await HeadlessHost.StartAsync(server.Url);
         await host.RunAsync(async () =>
         {
