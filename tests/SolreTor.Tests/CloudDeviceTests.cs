@@ -13,10 +13,7 @@ public class CloudDeviceTests
         Preferences.Clear();
         var host = await HeadlessHost.StartAsync(server.Url);
         await host.RunAsync(() => Application.Current.MainPage.Navigation.PushAsync(new LoginPage()));
-        await host.TypeAsync("TenancyName", "Default");
-        await host.TypeAsync("UserName", "admin");
-        await host.TypeAsync("Password", "123qwe");
-        await host.TapAsync("Log in");
+        await LoginTests.LogInAsync(host, "123qwe");
         await host.WaitUntilAsync(() => Preferences.ContainsKey("accessToken") && host.CurrentPage is MainPage);
         return host;
     }

@@ -20,10 +20,7 @@ public class DeviceDashboardTests
         var host = await HeadlessHost.StartAsync(server.Url);
         await host.RunAsync(() => host.CurrentPage.Navigation.PushAsync(new LoginPage()));
         await host.WaitForPageAsync<LoginPage>();
-        await host.TypeAsync("TenancyName", "Default");
-        await host.TypeAsync("UserName", "admin");
-        await host.TypeAsync("Password", "123qwe");
-        await host.TapAsync("Log in");
+        await LoginTests.LogInAsync(host, "123qwe");
         await host.WaitForPageAsync<MainPage>();
         await host.TapAsync("Devices");
         await host.WaitForPageAsync<DeviceList>();

@@ -26,10 +26,7 @@ public class DeviceSetupTests
         var host = await HeadlessHost.StartAsync(server.Url);
         await host.TapAsync("Log out");
         await host.WaitForPageAsync<LoginPage>();
-        await host.TypeAsync("TenancyName", "Default");
-        await host.TypeAsync("UserName", "admin");
-        await host.TypeAsync("Password", "123qwe");
-        await host.TapAsync("Log in");
+        await LoginTests.LogInAsync(host, "123qwe");
         await host.WaitForPageAsync<MainPage>();
 
         controller = await Adapter.ConnectToKnownDeviceAsync(ControllerId);
