@@ -282,14 +282,10 @@ namespace Plugin.BLE.Abstractions
 
     public struct ConnectParameters
     {
+        // The simulated peripherals connect the same way whatever is asked.
         public ConnectParameters(bool autoConnect = false, bool forceBleTransport = false)
         {
-            AutoConnect = autoConnect;
-            ForceBleTransport = forceBleTransport;
         }
-
-        public bool AutoConnect { get; }
-        public bool ForceBleTransport { get; }
     }
 }
 

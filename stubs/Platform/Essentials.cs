@@ -25,13 +25,8 @@ namespace Microsoft.Maui.Storage
         public static string Get(string key, string defaultValue) => Read(key, defaultValue);
         public static int Get(string key, int defaultValue) => Read(key, defaultValue);
         public static long Get(string key, long defaultValue) => Read(key, defaultValue);
-        public static bool Get(string key, bool defaultValue) => Read(key, defaultValue);
-        public static double Get(string key, double defaultValue) => Read(key, defaultValue);
         public static void Set(string key, string value) => Write(key, value);
-        public static void Set(string key, int value) => Write(key, value);
         public static void Set(string key, long value) => Write(key, value);
-        public static void Set(string key, bool value) => Write(key, value);
-        public static void Set(string key, double value) => Write(key, value);
         public static bool ContainsKey(string key) => values.ContainsKey(key);
         public static void Remove(string key) => values.TryRemove(key, out _);
         public static void Clear() => values.Clear();
@@ -45,8 +40,6 @@ namespace Microsoft.Maui.Storage
 
         public Task<string> GetAsync(string key) => Task.FromResult(values.TryGetValue(key, out var v) ? v : null);
         public Task SetAsync(string key, string value) { values[key] = value; return Task.CompletedTask; }
-        public bool Remove(string key) => values.TryRemove(key, out _);
-        public void RemoveAll() => values.Clear();
     }
 }
 
@@ -64,9 +57,6 @@ namespace Microsoft.Maui.ApplicationModel
             if (IsMainThread || Dispatcher == null) action(); else Dispatcher.Dispatch(action);
         }
 
-        public static Task InvokeOnMainThreadAsync(Action action) =>
-            Dispatcher == null ? Task.Run(action) : Dispatcher.DispatchAsync(action);
-
         public static Task InvokeOnMainThreadAsync(Func<Task> action) =>
             Dispatcher == null ? action() : Dispatcher.DispatchAsync(action);
     }
@@ -80,7 +70,6 @@ namespace Microsoft.Maui.ApplicationModel
 
         public class LocationWhenInUse : BasePermission { }
         public class Camera : BasePermission { }
-        public class Bluetooth : BasePermission { }
 
         public static Task<PermissionStatus> CheckStatusAsync<T>() where T : BasePermission, new() =>
             Task.FromResult(PermissionStatus.Granted);
@@ -122,8 +111,6 @@ namespace Microsoft.Maui.Devices.Sensors
     public static class Geolocation
     {
         public static Task<Location> GetLocationAsync(GeolocationRequest request) => Task.FromResult(Current());
-
-        public static Task<Location> GetLastKnownLocationAsync() => Task.FromResult(Current());
 
         static Location Current()
         {
