@@ -9,5 +9,7 @@ public static class BluetoothStatusManager
 
     public static void NotifyBluetoothStateChanged(bool isOn) => IsBluetoothOn = isOn;
 
-    public static void NotifyDeviceConnectionChanged(bool isConnected) => IsDeviceConnected = isConnected;
+    /// <summary>Also keeps BluetoothManager's IsBTconnected, which the dashboard reads.</summary>
+    public static void NotifyDeviceConnectionChanged(bool isConnected) =>
+        IsDeviceConnected = BluetoothManager.GetInstance().IsBTconnected = isConnected;
 }

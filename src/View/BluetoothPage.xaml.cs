@@ -598,7 +598,7 @@ public partial class BluetoothPage : ContentPage, IDisposable
     private void OnDeviceDisconnected(object sender, Plugin.BLE.Abstractions.EventArgs.DeviceEventArgs e)
     {
         // Let the timer handle the updates since we can't guarantee adapter state here
-        BluetoothStatusManager.NotifyDeviceConnectionChanged(_adapter.ConnectedDevices.Count > 1);
+        BluetoothStatusManager.NotifyDeviceConnectionChanged(_adapter.ConnectedDevices.Count > 0);
     }
 
     public void Dispose()

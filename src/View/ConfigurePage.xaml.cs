@@ -114,7 +114,7 @@ public partial class ConfigurePage : ContentPage, INotifyPropertyChanged
             IsBusy = true;
             logger.LogInformation("PK_send method called");
 
-            if ((username.Text == null) || (password.Text == null) || (msg.Text == null))
+            if (string.IsNullOrEmpty(username.Text) || string.IsNullOrEmpty(password.Text) || string.IsNullOrEmpty(msg.Text))
             {
                 IsBusy = false;
                 await DisplayAlert("Configuration", "Please Check WIFI Credential and Message Delay", "OK");

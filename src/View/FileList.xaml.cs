@@ -47,7 +47,7 @@ public partial class FileList : ContentPage
             Microsoft.AppCenter.Analytics.Analytics.TrackEvent("File List Page Called");
             IsBusy = true;
             // Falls back to device id 0 when no device has been chosen.
-            deviceId = Preferences.Get("DeviceId", 0);
+            deviceId = Convert.ToInt32(Preferences.Get("DeviceId", 0L));
             result = await App.RestService.GetAllFilesAsync(deviceId,pageNumber,5);
             total_items = result.result.TotalCount;
             current_page = pageNumber;

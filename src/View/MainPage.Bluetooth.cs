@@ -13,7 +13,7 @@ public partial class MainPage
 
     /// <summary>
     /// The one Bluetooth connection state the dashboard reads (also reached as BluetoothManager):
-    /// the Bluetooth part of the app sets it.
+    /// BluetoothStatusManager keeps it with what the monitor and BluetoothPage report.
     /// </summary>
     public class BluetoothManager
     {

@@ -409,6 +409,18 @@ public partial class NetworkCheckPage : ContentPage
 
     private async void OnRetryClicked(object sender, EventArgs e)
     {
+        // The live readings stop and the device is asked for a new report, as ConfigurePage does
+        // before it opens this page.
+        _isReading = false;
+        try
+        {
+            await _readCharacteristic.WriteAsync(Encoding.ASCII.GetBytes("NETWORK_CHECK"));
+        }
+        catch (Exception ex)
+        {
+            await DisplayAlert("Error", "Failed to send network check command: " + ex.Message, "OK");
+            return;
+        }
         PerformNetworkCheck();
     }
 

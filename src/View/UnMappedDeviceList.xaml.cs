@@ -230,6 +230,9 @@ public partial class UnMappedDeviceList : ContentPage, IDisposable
 
 
 
+    /// <summary>The row's Map button maps its device as a tap on the row does.</summary>
+    private void Map_Clicked(object sender, EventArgs e) => lv.SelectedItem = ((Button)sender).BindingContext;
+
     private void Refresh_Clicked(object sender, EventArgs e)
     {
         this.IsBusy = true;

@@ -1,6 +1,7 @@
 // Working replacement for Microsoft.Azure.Devices.IotHubConnectionStringBuilder (the IoT Hub
 // service SDK is not served here): Create parses "Key=Value;..." and throws on a string that is
-// malformed or lacks what the format needs: a HostName and a key.
+// malformed or lacks what the format needs: a HostName, a key (a SharedAccessKey in base64), and a
+// DeviceId or a SharedAccessKeyName.
 namespace Microsoft.Azure.Devices
 {
     public class IotHubConnectionStringBuilder
@@ -26,6 +27,10 @@ namespace Microsoft.Azure.Devices
                 throw new ArgumentException("The connection string needs a valid HostName.");
             if (!values.ContainsKey("SharedAccessKey") && !values.ContainsKey("SharedAccessSignature"))
                 throw new ArgumentException("The connection string needs a SharedAccessKey or a SharedAccessSignature.");
+            if (!values.ContainsKey("DeviceId") && !values.ContainsKey("SharedAccessKeyName"))
+                throw new ArgumentException("The connection string needs a DeviceId or a SharedAccessKeyName.");
+            if (values.TryGetValue("SharedAccessKey", out var key))
+                Convert.FromBase64String(key); // throws FormatException for a key that is not base64
             return new IotHubConnectionStringBuilder();
         }
     }

@@ -1,7 +1,6 @@
 // The headless host: plays the phone's part for a run of the app and for tests. It starts the app
 // through MauiProgram.CreateMauiApp(), opens its window with handlers that have no platform view,
 // answers alerts, and lets a caller tap, type and pick as a user would.
-using System.Collections;
 using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls.Internals;
@@ -162,10 +161,10 @@ public sealed class HeadlessHost : IDisposable
                 picker.SelectedIndex = items.FindIndex(i => Describe(i, picker.ItemDisplayBinding).Contains(item));
                 break;
             case SelectableItemsView list:
-                list.SelectedItem = Rows(list, list.ItemTemplate, list.ItemsSource).First(r => r.text.Contains(item)).item;
+                list.SelectedItem = Rows(list).First(r => r.text.Contains(item)).item;
                 break;
             case ListView list:
-                var rows = Rows(list, list.ItemTemplate, list.ItemsSource);
+                var rows = Rows(list);
                 var index = rows.FindIndex(r => r.text.Contains(item));
                 var cell = (Cell)list.ItemTemplate?.CreateContent() ?? new TextCell();
                 cell.BindingContext = rows[index].item;
@@ -176,12 +175,19 @@ public sealed class HeadlessHost : IDisposable
         }
     });
 
+    /// <summary>Ticks or unticks the check box in the row of <paramref name="item"/>, a row made from the list's own ItemTemplate.</summary>
+    public Task TickAsync(string name, string item) => Ui.RunAsync(() =>
+    {
+        var row = Rows(Find(name, e => e is ItemsView or ListView)).First(r => r.text.Contains(item));
+        var box = Walk(row.view).OfType<CheckBox>().First();
+        box.IsChecked = !box.IsChecked;
+    });
+
+    /// <summary>The phone's back key: the page answers first (OnBackButtonPressed), a navigation page pops what it leaves unhandled.</summary>
     public Task BackAsync() => Ui.RunAsync(async () =>
     {
-        if (window.Navigation.ModalStack.Count > 0)
+        if (!((IWindow)window).BackButtonClicked() && window.Navigation.ModalStack.Count > 0)
             await window.Navigation.PopModalAsync();
-        else
-            await window.Page.Navigation.PopAsync();
     });
 
     public async Task<T> WaitForPageAsync<T>(int seconds = 10) where T : Page
@@ -221,8 +227,7 @@ public sealed class HeadlessHost : IDisposable
                     texts.Add(input.Text is { Length: > 0 } ? input.Text : $"[{input.Placeholder}]"); break;
                 case Picker picker when picker.SelectedItem != null:
                     texts.Add(Describe(picker.SelectedItem, picker.ItemDisplayBinding)); break;
-                case ItemsView items: texts.AddRange(Rows(items, items.ItemTemplate, items.ItemsSource).Select(r => r.text)); break;
-                case ListView list: texts.AddRange(Rows(list, list.ItemTemplate, list.ItemsSource).Select(r => r.text)); break;
+                case ItemsView or ListView: texts.AddRange(Rows(e).Select(r => r.text)); break;
             }
         }
         return texts;
@@ -233,28 +238,33 @@ public sealed class HeadlessHost : IDisposable
         if (root is VisualElement { IsVisible: false })
             yield break;
         yield return root;
-        if (!intoLists && root is ItemsView or ListView)
-            yield break; // their rows are read from the items (Rows)
-        foreach (var child in ((IVisualTreeElement)root).GetVisualChildren().OfType<Element>())
+        var children = root is ItemsView or ListView // their rows are made from the items (Rows)
+            ? (intoLists ? Rows(root).Select(r => r.view).OfType<Element>() : Enumerable.Empty<Element>())
+            : ((IVisualTreeElement)root).GetVisualChildren().OfType<Element>();
+        foreach (var child in children)
             foreach (var e in Walk(child, intoLists))
                 yield return e;
     }
 
-    static List<(object item, string text)> Rows(Element owner, DataTemplate template, IEnumerable source) =>
-        (source?.Cast<object>() ?? Enumerable.Empty<object>()).Select(item =>
+    /// <summary>A list's rows, each made from its ItemTemplate and bound to its item.</summary>
+    static List<(object item, string text, Element view)> Rows(Element list)
+    {
+        var (template, source) = list is ListView l ? (l.ItemTemplate, l.ItemsSource) : (((ItemsView)list).ItemTemplate, ((ItemsView)list).ItemsSource);
+        return (source?.Cast<object>() ?? Enumerable.Empty<object>()).Select(item =>
         {
-            var chosen = template is DataTemplateSelector selector ? selector.SelectTemplate(item, owner) : template;
+            var chosen = template is DataTemplateSelector selector ? selector.SelectTemplate(item, list) : template;
             if (chosen?.CreateContent() is not object content)
-                return (item, item?.ToString() ?? string.Empty);
+                return (item, item?.ToString() ?? string.Empty, null);
             var view = content is ViewCell cell ? cell.View : content as Element;
             if (content is TextCell textCell)
             {
                 textCell.BindingContext = item;
-                return (item, string.Join(" ", textCell.Text, textCell.Detail).Trim());
+                return (item, string.Join(" ", textCell.Text, textCell.Detail).Trim(), textCell);
             }
             view.BindingContext = item;
-            return (item, string.Join(" ", Collect(view)));
+            return (item, string.Join(" ", Collect(view)), view);
         }).ToList();
+    }
 
     static string Describe(object item, BindingBase binding)
     {
@@ -271,10 +281,17 @@ public sealed class HeadlessHost : IDisposable
         return default;
     }
 
-    /// <summary>An element of the current page by x:Name, field name, text or placeholder.</summary>
+    /// <summary>
+    /// An element of the current page by x:Name, field name, text or placeholder; "TEXT #N" is the
+    /// Nth control with that text, in the page's order (a control's own labels are not counted again).
+    /// </summary>
     Element Find(string key, Func<Element, bool> fits)
     {
         var page = Top();
+        var nth = 1;
+        var hash = key.LastIndexOf(" #", StringComparison.Ordinal);
+        if (hash > 0 && int.TryParse(key[(hash + 2)..], out var n))
+            (key, nth) = (key[..hash], n);
         var all = Walk(page).ToList();
         if (all.FirstOrDefault(e => e.StyleId == key || e.AutomationId == key) is { } named && fits(named))
             return named;
@@ -286,9 +303,11 @@ public sealed class HeadlessHost : IDisposable
         for (var t = page.GetType(); t != null && t != typeof(Page); t = t.BaseType)
             if (t.GetField(key, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(page) is Element field && fits(field))
                 return field;
-        return all.FirstOrDefault(e => fits(e) && TextOf(e) == key)
-            ?? all.FirstOrDefault(e => fits(e) && TextOf(e)?.Contains(key) == true)
-            ?? throw new InvalidOperationException($"No '{key}' on {Describe(page)}");
+        var matches = all.Where(e => fits(e) && TextOf(e) == key).ToList();
+        if (matches.Count == 0)
+            matches = all.Where(e => fits(e) && TextOf(e)?.Contains(key) == true).ToList();
+        return matches.Where(e => !matches.Any(m => m != e && m.GetVisualTreeDescendants().Contains(e))).ElementAtOrDefault(nth - 1)
+            ?? throw new InvalidOperationException($"No '{key}'{(nth > 1 ? " #" + nth : "")} on {Describe(page)}");
     }
 
     static string TextOf(Element e) => e switch
@@ -297,6 +316,7 @@ public sealed class HeadlessHost : IDisposable
         InputView i => i.Placeholder,
         Label l => l.Text,
         Image i => (i.Source as FileImageSource)?.File,
+        ImageButton i => (i.Source as FileImageSource)?.File,
         _ => Walk(e).OfType<Label>().FirstOrDefault()?.Text,
     };
 

@@ -12,9 +12,10 @@ namespace Microsoft.Maui.Storage
     {
         static readonly ConcurrentDictionary<string, object> values = new();
 
+        /// <summary>As on the phone, a value is read only under the type it was stored with.</summary>
         static T Read<T>(string key, T defaultValue) =>
             values.TryGetValue(key, out var v) && v != null
-                ? (v is T t ? t : (T)Convert.ChangeType(v, typeof(T), CultureInfo.InvariantCulture))
+                ? (v is T t ? t : throw new InvalidCastException($"Preference '{key}' holds a {v.GetType().Name}, not a {typeof(T).Name}."))
                 : defaultValue;
 
         static void Write(string key, object value)

@@ -120,6 +120,10 @@ public class BluetoothTests
         await using var server = await BackendServer.StartAsync();
         using var host = await OpenLoraGatewayAsync(server, "HostName=hub1.azure-devices.net;DeviceId=gw1");
         await host.WaitUntilAsync(() => host.Alerts.Any(a => a.StartsWith("Validation Error | Invalid Azure IoT Hub connection string format.")));
+
+        await host.TypeAsync("connectionString", "HostName=hub1.azure-devices.net;DeviceId=gw1;SharedAccessKey=not-base64!");
+        await host.TapAsync("Save Configuration");
+        await host.WaitUntilAsync(() => host.Alerts.Count(a => a.StartsWith("Validation Error | Invalid Azure IoT Hub connection string format.")) == 2);
         Assert.IsType<LorawanCloudGateway>(host.CurrentPage);
         Assert.Empty(await WrittenAsync(LoraGateway, 1, 1));
     }
@@ -160,14 +164,20 @@ public class BluetoothTests
     }
 
     [Fact]
-    public async Task MonitorReportsAConnectedDevice()
+    public async Task MonitorAndBluetoothPageReportTheConnectionTheDashboardReads()
     {
         Adapter.Reset();
         using var host = await HeadlessHost.StartAsync();
-        await host.WaitUntilAsync(() => BluetoothStatusManager.IsBluetoothOn && !BluetoothStatusManager.IsDeviceConnected);
+        await host.TapAsync("Bluetooth");
+        await host.WaitForPageAsync<BluetoothPage>();
+        await host.WaitUntilAsync(() => BluetoothStatusManager.IsBluetoothOn && !MainPage.BluetoothManager.GetInstance().IsBTconnected);
         var device = await Adapter.ConnectToKnownDeviceAsync(Guid.Parse("00000000-0000-0000-0000-3c71bf9a12f4"));
-        await host.WaitUntilAsync(() => BluetoothStatusManager.IsDeviceConnected);
+        await host.WaitUntilAsync(() => MainPage.BluetoothManager.GetInstance().IsBTconnected);
+
+        // One of two connected devices drops: one still is.
+        await Adapter.DisconnectDeviceAsync(await Adapter.ConnectToKnownDeviceAsync(Guid.Parse("00000000-0000-0000-0000-a842e35c901d")));
+        Assert.True(MainPage.BluetoothManager.GetInstance().IsBTconnected);
         await Adapter.DisconnectDeviceAsync(device);
-        await host.WaitUntilAsync(() => !BluetoothStatusManager.IsDeviceConnected);
+        await host.WaitUntilAsync(() => !MainPage.BluetoothManager.GetInstance().IsBTconnected);
     }
 }

@@ -68,7 +68,8 @@ public class CloudDeviceTests
         await host.WaitUntilAsync(() => host.Texts().Any(t => t.Contains("SLT-200001")));
 
         host.Answer("Yes");
-        await host.PickAsync("lv", "SLT-200001");
+        await host.TapAsync("Map"); // the first row's
+        Assert.Contains("Info | Do you wish to Map\n3C71BF9A12F4 \nwith\nSLT-200001 | Yes, No", host.Alerts);
         await host.WaitForPageAsync<ConfigurePage>();
         Assert.Contains("Info | Device Mapped Successfully | OK", host.Alerts);
         Assert.Equal("u39dBj/TyahZw04HNnI6Wh5efdQn/7OTGPWrct/twNA=", Preferences.Get("primaryKey", null));
@@ -104,6 +105,15 @@ public class CloudDeviceTests
         await host.TapAsync("back.png");
         await host.WaitUntilAsync(() => host.Texts().Contains("(1/2)"));
         Assert.Contains(host.Texts(), t => t.Contains("SLT-100001"));
+
+        // The backend gains SLT-200001 (mapped now); Refresh shows it.
+        Assert.DoesNotContain(host.Texts(), t => t.Contains("SLT-200001"));
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Preferences.Get("accessToken", null));
+        (await http.PostAsync(server.Url + "/api/services/app/DevicesAdapterMapping/CreateDevicesAdapterMapping",
+            new StringContent("""{"deviceIdentity":"SLT-200001","serialKey":"3C71BF9A12F4"}""", System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+        await host.TapAsync("Refresh");
+        await host.WaitUntilAsync(() => host.Texts().Any(t => t.Contains("SLT-200001")));
     }
 
     [Fact]

@@ -12,11 +12,10 @@ public class DeviceDashboardTests
     private const string TemperatureTile = "21.13 °C temperature"; // AVG of the last 5 minutes
 
     /// <summary>Logs in, chooses the device in DeviceList and opens its dashboard from MainPage.</summary>
-    private static async Task<HeadlessHost> LogInAndOpenDashboardAsync(BackendServer server, string savedChartSettings = null)
+    private static async Task<HeadlessHost> LogInAndOpenDashboardAsync(BackendServer server)
     {
         Preferences.Clear();
-        if (savedChartSettings != null)
-            Preferences.Set("ChartSettingsData", savedChartSettings);
+        Preferences.Set("ChartSettingsData", "{}"); // ChartMenuModal keeps what it last read: let it read none
         var host = await HeadlessHost.StartAsync(server.Url);
         await host.RunAsync(() => host.CurrentPage.Navigation.PushAsync(new LoginPage()));
         await host.WaitForPageAsync<LoginPage>();
@@ -43,9 +42,14 @@ public class DeviceDashboardTests
     private static T Field<T>(Page page, string name) =>
         (T)typeof(DeviceDashboard).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(page);
 
-    private static Task TapArrowAsync(HeadlessHost host, string image) => host.RunAsync(() =>
-        ((IButtonController)host.CurrentPage.GetVisualTreeDescendants().OfType<ImageButton>()
-            .First(b => ((FileImageSource)b.Source).File == image)).SendClicked());
+    /// <summary>Taps a "Chart Menu" button of the chart or the grid and waits for the menu's properties.</summary>
+    private static async Task<ChartMenuModal> OpenChartMenuAsync(HeadlessHost host, string button)
+    {
+        await host.TapAsync(button);
+        var menu = await host.WaitForPageAsync<ChartMenuModal>();
+        await host.WaitUntilAsync(() => menu.TelemetryItems.Count > 0);
+        return menu;
+    }
 
     [Fact]
     public async Task ShowsTheDeviceNameReadingTilesAndConnectionType()
@@ -66,9 +70,9 @@ public class DeviceDashboardTests
         var carousel = Field<CarouselView>(host.CurrentPage, "TelemetryCarousel");
 
         for (var i = 0; i < 3; i++)
-            await TapArrowAsync(host, "arrow_next.png");
+            await host.TapAsync("arrow_next.png");
         Assert.Equal(2, carousel.Position);
-        await TapArrowAsync(host, "arrow_back.png");
+        await host.TapAsync("arrow_back.png");
         Assert.Equal(1, carousel.Position);
     }
 
@@ -93,19 +97,40 @@ public class DeviceDashboardTests
     }
 
     [Fact]
-    public async Task ChartAndGridShowTheHistoryForTheSavedChartMenuSettings()
+    public async Task ChartMenusOfTheChartAndTheGridApplyTheTickedPropertiesAndTheNextVisitKeepsThem()
     {
         await using var server = await BackendServer.StartAsync();
-        using var host = await LogInAndOpenDashboardAsync(server,
-            """{"SLT-100001":{"Range":"Last 1 Hours","Aggregation":"AVG","Interval":"1m","TelemetryType":"Telemetry","SelectedProperties":["ph"]}}""");
+        using var host = await LogInAndOpenDashboardAsync(server);
         var chart = Field<TelemetryChartView>(host.CurrentPage, "TelemetryChart");
-        var grid = Field<TelemetryDataGrid>(host.CurrentPage, "TelemetryGrid");
 
-        await host.WaitUntilAsync(() => chart.TelemetryData.Count == 5 && grid.TelemetryGridData.Count == 5);
+        var menu = await OpenChartMenuAsync(host, "Chart Menu #2");
+        Assert.Equal(new[] { "temperature", "ph", "tank_level" }, menu.TelemetryItems.Select(i => i.Name));
+        await host.PickAsync("RangePicker", "Last 1 Hours");
+        await host.TapAsync("MAX");
+        await host.TickAsync("PropertiesCollectionView", "ph");
+        await host.TapAsync("Apply");
+        await host.WaitUntilAsync(() => host.Alerts.Contains("Success | Data fetched successfully! | OK") && chart.TelemetryData.Count > 0 && chart.TelemetryData.All(p => p.PropertyName == "ph"));
+        Assert.Equal(new[] { 7.31, 7.2, 7.15 }, chart.TelemetryData.Select(p => p.Value));
+        var saved = ChartMenuModal.GetSavedSettings("SLT-100001");
+        Assert.Equal(("Last 1 Hours", "MAX", "10m"), (saved.Range, saved.Aggregation, saved.Interval));
+        Assert.Equal(new[] { "ph" }, saved.SelectedProperties);
+
+        await host.BackAsync();
+        await OpenDashboardAsync(host);
+        chart = Field<TelemetryChartView>(host.CurrentPage, "TelemetryChart");
+        var grid = Field<TelemetryDataGrid>(host.CurrentPage, "TelemetryGrid");
+        await host.WaitUntilAsync(() => chart.TelemetryData.Count > 0 && grid.TelemetryGridData.Count > 0);
         Assert.All(chart.TelemetryData, p => Assert.Equal("ph", p.PropertyName));
         Assert.Equal(new[] { "ph" }, grid.DynamicHeaders);
-        Preferences.Set("ChartSettingsData", "{}"); // ChartMenuModal keeps what it last read; let it read none
-        ChartMenuModal.HasSavedSettings("SLT-100001");
+
+        menu = await OpenChartMenuAsync(host, "Chart Menu #3");
+        Assert.Equal(new[] { "ph" }, menu.TelemetryItems.Where(i => i.IsSelected).Select(i => i.Name));
+        await host.PickAsync("RangePicker", "Last 10 minutes");
+        await host.TickAsync("PropertiesCollectionView", "temperature");
+        await host.TapAsync("Apply");
+        await host.WaitUntilAsync(() => grid.DynamicHeaders.Count == 2);
+        Assert.Equal(new[] { "temperature", "ph" }, grid.DynamicHeaders);
+        Assert.Equal(new[] { "20.9", "7.15" }, grid.TelemetryGridData[0].DynamicPropertyList.Select(c => c.Value));
     }
 
     [Fact]

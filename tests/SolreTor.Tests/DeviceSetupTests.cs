@@ -103,13 +103,18 @@ public class DeviceSetupTests
     }
 
     [Fact]
-    public async Task IntervalThatIsNotANumberIsRefused()
+    public async Task IntervalThatIsNotANumberAndAClearedSsidAreRefused()
     {
         await using var server = await BackendServer.StartAsync();
         using var host = await OpenNavigatePageAsync(server);
 
         await ConfigureAsync(host, "Network Check", interval: "6O");
         await host.WaitUntilAsync(() => host.Alerts.Contains("Invalid Input | Please enter a valid number for the Message Interval. | OK"));
+
+        await host.TypeAsync("msg", "60");
+        await host.TypeAsync("username", "");
+        await host.TapAsync("Configure Security Keys");
+        await host.WaitUntilAsync(() => host.Alerts.Contains("Configuration | Please Check WIFI Credential and Message Delay | OK"));
         Assert.Empty((await CharacteristicAsync(2)).Written);
         Assert.IsType<ConfigurePage>(host.CurrentPage);
     }
@@ -122,7 +127,10 @@ public class DeviceSetupTests
         await ConfigureAsync(host, "Cancel");
         await host.WaitUntilAsync(() => host.Alerts.Contains("Configuration | Configuration is successful. | OK"));
 
-        await host.BackAsync();
+        await host.BackAsync(); // ConfigurePage's back key opens MainPage
+        await host.WaitForPageAsync<MainPage>();
+        await host.TapAsync("Copy configuration");
+        await host.WaitForPageAsync<NavigatePage>();
         await host.TapAsync("Configure");
         var page = await host.WaitForPageAsync<ConfigurePage>();
         Assert.DoesNotContain("MyWifi secret", host.Texts());
@@ -134,12 +142,15 @@ public class DeviceSetupTests
     }
 
     [Fact]
-    public async Task NetworkCheckListsTheReportThenTheLiveSignal()
+    public async Task NetworkCheckListsTheReportThenTheLiveSignalAndRetryChecksAgain()
     {
         await using var server = await BackendServer.StartAsync();
         using var host = await OpenNavigatePageAsync(server);
         await ConfigureAsync(host, "Network Check");
         await host.WaitForPageAsync<NetworkCheckPage>();
+        await host.BackAsync();
+        await host.WaitUntilAsync(() => host.Alerts.Contains("Please Wait | Network check is in progress. Please wait... | OK"));
+        Assert.IsType<NetworkCheckPage>(host.CurrentPage);
 
         // The page waits 80 s before it reads the report.
         await host.WaitUntilAsync(() => host.Texts().Contains("Signal quality is good."), 110);
@@ -149,6 +160,12 @@ public class DeviceSetupTests
         Assert.DoesNotContain(texts[texts.IndexOf("RSRP: -95 dBm") - 1], new[] { "✓", "✗" });
         await host.WaitUntilAsync(() => host.Texts().Contains("RSSI: -67 dBm, RSRP: -95 dBm, RSRQ: -11 dB, SNR: 12 dB"));
         Assert.Equal("GET_RSSI", (await CharacteristicAsync(1)).Written.Last());
+
+        await host.TapAsync("Retry");
+        Assert.Equal("NETWORK_CHECK", (await CharacteristicAsync(1)).Written.Last());
+        await host.WaitUntilAsync(() => !host.Texts().Contains("SIM is ready."));
+        await host.WaitUntilAsync(() => host.Texts().Contains("Signal quality is good."), 110);
+        Assert.Equal("✓", host.Texts()[host.Texts().IndexOf("SIM is ready.") - 1]);
     }
 
     [Fact]

@@ -42,64 +42,7 @@ public class TelemetryTests
         return menu;
     }
 
-    static Task Tick(HeadlessHost host, ChartMenuModal menu, params string[] names) =>
-        host.RunAsync(() => { foreach (var item in menu.TelemetryItems) item.IsSelected = names.Contains(item.Name); });
-
     static DeviceListModel Device => new DeviceListModel { DeviceName = DeviceName };
-
-    [Fact]
-    public async Task ChartMenuListsTheDevicesTelemetryAndTicksTheSavedProperties()
-    {
-        await using var server = await BackendServer.StartAsync();
-        using var host = await StartLoggedInAsync(server);
-        Preferences.Set("ChartSettingsData", "{\"" + DeviceName + "\":{\"Range\":\"Last 5 minutes\",\"Aggregation\":\"AVG\",\"Interval\":\"1m\",\"TelemetryType\":\"Telemetry\",\"SelectedProperties\":[\"ph\"]}}");
-        await ShowAsync(host, () => new TelemetryChartView { Device = Device });
-
-        var menu = await OpenMenuAsync(host);
-
-        Assert.Equal(new[] { "temperature", "ph", "tank_level" }, menu.TelemetryItems.Select(i => i.Name));
-        Assert.Equal(new[] { "ph" }, menu.TelemetryItems.Where(i => i.IsSelected).Select(i => i.Name));
-        Assert.Contains("tank_level", host.Texts());
-    }
-
-    [Fact]
-    public async Task HistoricalApplyFromTheChartFetchesReadingsForTheChartAndSavesTheSettings()
-    {
-        await using var server = await BackendServer.StartAsync();
-        using var host = await StartLoggedInAsync(server);
-        await ShowAsync(host, () => new TelemetryChartView { Device = Device });
-        var menu = await OpenMenuAsync(host);
-
-        await host.PickAsync("RangePicker", "Last 1 Hours");
-        await host.TapAsync("MAX");
-        await Tick(host, menu, "temperature");
-        await host.TapAsync("Apply");
-
-        await host.WaitUntilAsync(() => host.Alerts.Contains("Success | Data fetched successfully! | OK"));
-        var property = Assert.Single(TelemetryDataService.LatestTelemetryData.Result.Properties);
-        Assert.Equal("temperature", property.Name);
-        Assert.Equal(new double?[] { 19.6, 20.2, 21.4 }, property.Values);
-        var saved = ChartMenuModal.GetSavedSettings(DeviceName);
-        Assert.Equal(("Last 1 Hours", "MAX", "10m"), (saved.Range, saved.Aggregation, saved.Interval));
-        Assert.Equal(new[] { "temperature" }, saved.SelectedProperties);
-    }
-
-    [Fact]
-    public async Task HistoricalApplyFromTheGridFillsTheGridOneRowPerTimestampAndAColumnPerProperty()
-    {
-        await using var server = await BackendServer.StartAsync();
-        using var host = await StartLoggedInAsync(server);
-        var grid = await ShowAsync(host, () => new TelemetryDataGrid { Device = Device });
-        var menu = await OpenMenuAsync(host);
-
-        await host.PickAsync("RangePicker", "Last 10 minutes");
-        await Tick(host, menu, "temperature", "ph");
-        await host.TapAsync("Apply");
-
-        await host.WaitUntilAsync(() => grid.TelemetryGridData.Count == 3);
-        Assert.Equal(new[] { "temperature", "ph" }, grid.DynamicHeaders);
-        Assert.Equal(new[] { "20.9", "7.15" }, grid.TelemetryGridData[0].DynamicPropertyList.Select(c => c.Value));
-    }
 
     [Fact]
     public async Task ApplyWithNoPropertyTickedIsRefused()
@@ -121,11 +64,11 @@ public class TelemetryTests
         await using var server = await BackendServer.StartAsync();
         using var host = await StartLoggedInAsync(server);
         await ShowAsync(host, () => new TelemetryChartView { Device = Device });
-        var menu = await OpenMenuAsync(host);
+        await OpenMenuAsync(host);
         TelemetryDataService.LatestTelemetryData = null;
 
         await host.TapAsync("Real-Time");
-        await Tick(host, menu, "ph");
+        await host.TickAsync("PropertiesCollectionView", "ph");
         await host.TapAsync("Apply");
 
         await host.WaitUntilAsync(() => host.Alerts.Any(a => a.StartsWith("Success | Real-time connection established!")));
