@@ -2,6 +2,7 @@ using Microsoft.Maui.Storage;
 using SolreTor.Host;
 using CommunityToolkit.Maui.Views;
 using SolreTor.View;
+using Android.Content;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -44,5 +45,41 @@ public class AppTests
         await host.TapAsync("OK");
         await closed;
         Assert.IsType<MainPage>(host.CurrentPage);
+    }
+
+    [Fact]
+    public async Task PortalOpensTheDashboardPageOnThePortalAddress()
+    {
+        using var host = await HeadlessHost.StartAsync();
+        await host.TapAsync("Portal");
+        var page = await host.WaitForPageAsync<Dashboard>();
+        Assert.Equal("Dashboard", page.Title);
+        var source = Assert.IsType<UrlWebViewSource>(page.FindByName<WebView>("WebViewer").Source);
+        Assert.Equal("https://portal.example/app/main/device", source.Url);
+    }
+
+    [Fact]
+    public void ReceiverRelaysTextAndRefreshBroadcastsOnly()
+    {
+        var received = new List<(string, string)>();
+        EventHandler<string> onText = (_, text) => received.Add(("text", text));
+        EventHandler onUI = (_, _) => received.Add(("ui", null));
+        UpdateTextReceiver.OnUpdateText += onText;
+        UpdateTextReceiver.OnUpdateUI += onUI;
+        try
+        {
+            var receiver = new UpdateTextReceiver();
+            receiver.OnReceive(new Context(), new Intent(Constants.TextViewValueName).PutExtra(Constants.EventInfoName, "Sensor 1 calibrated"));
+            receiver.OnReceive(new Context(), new Intent(Constants.TextViewValueName));
+            receiver.OnReceive(new Context(), new Intent(Constants.UpdateUINotificationValueName));
+            receiver.OnReceive(new Context(), new Intent("android.net.conn.CONNECTIVITY_CHANGE"));
+            receiver.OnReceive(new Context(), null);
+            Assert.Equal(new (string, string)[] { ("text", "Sensor 1 calibrated"), ("text", null), ("ui", null) }, received);
+        }
+        finally
+        {
+            UpdateTextReceiver.OnUpdateText -= onText;
+            UpdateTextReceiver.OnUpdateUI -= onUI;
+        }
     }
 }
