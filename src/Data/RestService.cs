@@ -52,7 +52,7 @@ namespace SolreTor.Data
         /// <summary>
         /// Looks up the organisation by name. A successful lookup stores its TenantId under
         /// "tenantId" for later login and mapping calls. Any failure returns null, and exceptions
-        /// are swallowed without a popup.
+        /// are logged without a popup.
         /// </summary>
         public async Task<Tenant> FindTenantAsync(string tenancyName)
         {
@@ -102,8 +102,9 @@ namespace SolreTor.Data
                     return null;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                logger.LogError("Operation ID: " + operation_id + ", Error: " + ex.Message);
                 return null;
             }
         }
@@ -136,6 +137,7 @@ namespace SolreTor.Data
                 var tenantId = Preferences.Get("tenantId", string.Empty);
                 if (!string.IsNullOrEmpty(tenantId))
                 {
+                    client.DefaultRequestHeaders.Remove("Abp.TenantId");
                     client.DefaultRequestHeaders.Add("Abp.TenantId", tenantId);
                 }
 
@@ -197,7 +199,7 @@ namespace SolreTor.Data
             {
                 Preferences.Remove("accessToken");
 
-                client = null;
+                client.Dispose();
                 client = new HttpClient();
 
                 // Pushes the login page onto the current stack rather than replacing the root, so
@@ -476,6 +478,7 @@ namespace SolreTor.Data
 
                 if (!string.IsNullOrEmpty(tenantId))
                 {
+                    client.DefaultRequestHeaders.Remove("Abp.TenantId");
                     client.DefaultRequestHeaders.Add("Abp.TenantId", tenantId);
                 }
 
@@ -784,8 +787,8 @@ namespace SolreTor.Data
                 Console.WriteLine($"Response Status Code: {response.StatusCode}");
                 Console.WriteLine("Response Body: " + json);
 
-                // Any non-success status returns null without a popup. Exceptions are only written
-                // to the console, unlike the other methods.
+                // Any non-success status returns null without a popup. Exceptions are logged, but
+                // unlike the other methods they show no popup either.
                 if (!response.IsSuccessStatusCode)
                 {
                     Console.WriteLine("Server responded with an error.");
@@ -797,7 +800,7 @@ namespace SolreTor.Data
             }
             catch (Exception ex)
             {
-                Console.WriteLine("Error: " + ex.Message);
+                logger.LogError("Operation ID: " + operationId + ", Error: " + ex.Message);
             }
 
             return null;

@@ -311,13 +311,7 @@ namespace SolreTor.View {
             }
             
             // Subscribe to telemetry data updates
-            TelemetryDataService.DataUpdated += (sender, args) => 
-            {
-                if (TelemetryDataService.LatestTelemetryData != null)
-                {
-                    ProcessTelemetryData(TelemetryDataService.LatestTelemetryData);
-                }
-            };
+            TelemetryDataService.DataUpdated += OnTelemetryDataUpdated;
             
             // If data already exists, process it
             if (TelemetryDataService.LatestTelemetryData != null)
@@ -325,13 +319,7 @@ namespace SolreTor.View {
                 ProcessTelemetryData(TelemetryDataService.LatestTelemetryData);
             }
             
-            TelemetryDataTable.DataUpdated += (sender, args) => 
-            {
-                if (TelemetryDataTable.LatestTelemetryData != null)
-                {
-                    ProcessTelemetryGrid(TelemetryDataTable.LatestTelemetryData);
-                }
-            };
+            TelemetryDataTable.DataUpdated += OnTelemetryTableUpdated;
 
 
             if (TelemetryDataTable.LatestTelemetryData != null)
@@ -342,9 +330,28 @@ namespace SolreTor.View {
         }
 
         protected override void OnDisappearing() {
-            // Stops the periodic refresh while the page is hidden.
+            // Stops the periodic refresh while the page is hidden, and the updates, which
+            // OnAppearing subscribes to again and catches up on.
             _refreshTimer?.Dispose();
+            TelemetryDataService.DataUpdated -= OnTelemetryDataUpdated;
+            TelemetryDataTable.DataUpdated -= OnTelemetryTableUpdated;
             base.OnDisappearing();
+        }
+
+        private void OnTelemetryDataUpdated(object sender, EventArgs args)
+        {
+            if (TelemetryDataService.LatestTelemetryData != null)
+            {
+                ProcessTelemetryData(TelemetryDataService.LatestTelemetryData);
+            }
+        }
+
+        private void OnTelemetryTableUpdated(object sender, EventArgs args)
+        {
+            if (TelemetryDataTable.LatestTelemetryData != null)
+            {
+                ProcessTelemetryGrid(TelemetryDataTable.LatestTelemetryData);
+            }
         }
 
         /// <summary>

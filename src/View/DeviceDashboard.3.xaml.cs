@@ -315,8 +315,8 @@ public partial class DeviceDashboard : ContentPage
         MessageText = AppConstants.Messages.BleRebootMessageText;
         PageIndex = Convert.ToInt32(AppConstants.TabIndexes.DASHBOARD);
         // Each call replaces _cts without cancelling the previous source, so a refresh already
-        // waiting keeps its own token and still runs when its delay ends.
-        _cts = new CancellationTokenSource(TimeSpan.FromSeconds(AppConstants.Timings.SyncTimeDelaySeconds));
+        // waiting keeps its own token (cts) and still runs when its delay ends.
+        var cts = _cts = new CancellationTokenSource(TimeSpan.FromSeconds(AppConstants.Timings.SyncTimeDelaySeconds));
         Task.Run(async () =>
         {
             try
@@ -324,10 +324,10 @@ public partial class DeviceDashboard : ContentPage
                 // The source cancels itself after SyncTimeDelaySeconds; if that is shorter than
                 // ProcessTimeoutMilliseconds the delay throws TaskCanceledException and the
                 // refresh is skipped.
-                await Task.Delay(AppConstants.Timings.ProcessTimeoutMilliseconds, _cts.Token);
+                await Task.Delay(AppConstants.Timings.ProcessTimeoutMilliseconds, cts.Token);
                 // After an awaited delay that completed normally this check only matters if the
                 // source was cancelled in the narrow window after the delay finished.
-                if (_cts.Token.IsCancellationRequested)
+                if (cts.Token.IsCancellationRequested)
                     return;
                 // Everything below touches page controls and pickers, so it is marshalled back to
                 // the UI thread from the Task.Run worker.
@@ -367,8 +367,8 @@ public partial class DeviceDashboard : ContentPage
                         if (TelemetryDataStore.TelemetryCharts != null && TelemetryDataStore.TelemetryCharts.Any())
                         {
                             // IndexOf returns -1 when SelectedTelemetryItem is not among the chart
-                            // keys, and that value then indexes TelemetryCharts on the next line.
-                            TelemetryCarousel.Position = TelemetryDataStore.TelemetryCharts.Keys.ToList().IndexOf(TelemetryDataStore.SelectedTelemetryItem);
+                            // keys; the first chart is shown then.
+                            TelemetryCarousel.Position = Math.Max(TelemetryDataStore.TelemetryCharts.Keys.ToList().IndexOf(TelemetryDataStore.SelectedTelemetryItem), 0);
                             TelemetryChart.ChartData = TelemetryDataStore.TelemetryCharts[TelemetryCarousel.Position];
                         }
                         else
@@ -389,9 +389,9 @@ public partial class DeviceDashboard : ContentPage
             }
             finally
             {
-                // The finally block disposes whichever source _cts refers to at that moment, which
-                // may be a newer one created by a later call.
-                _cts.Dispose();
+                // The finally block disposes this refresh's own source, never a newer one created by
+                // a later call.
+                cts.Dispose();
             }
         });
     }

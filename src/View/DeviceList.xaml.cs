@@ -96,12 +96,12 @@ public partial class DeviceList : ContentPage, IDisposable
             }
 
             IsBusy = true;
-            cts = new CancellationTokenSource(); // Reset token
+            var loadCts = cts = new CancellationTokenSource(); // Reset token
             result = await App.RestService.GetAllDeviceAsync(pageNumber, itemsPerPage);
 
             // The request receives no token, so this check only discards a result whose load was
-            // cancelled while the request was pending.
-            if (cts.IsCancellationRequested)
+            // cancelled while the request was pending (by leaving the page or by a newer load).
+            if (loadCts.IsCancellationRequested)
             {
                 IsBusy = false;
                 return;
@@ -335,7 +335,8 @@ public partial class DeviceList : ContentPage, IDisposable
 
     protected void OnPropertyChanged([CallerMemberName] string propertyName = null)
     {
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        // Raised through the page's own notification, the one bindings listen to.
+        base.OnPropertyChanged(propertyName);
     }
 
     public void Dispose()

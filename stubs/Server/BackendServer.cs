@@ -51,7 +51,7 @@ namespace SolreTor.Server
             app.MapPost("/api/TokenAuth/Authenticate", async (HttpRequest req) =>
             {
                 var body = await Body(req);
-                var tenantHeader = req.Headers["Abp.TenantId"].ToString().Split(',')[0].Trim();
+                var tenantHeader = req.Headers["Abp.TenantId"].ToString(); // a repeated header ("1, 1") names no tenant
                 long? tenantId = long.TryParse(tenantHeader, out var t) ? t : null;
                 var login = data.Authenticate(tenantId, (string)body["userNameOrEmailAddress"], (string)body["password"]);
                 if (login == null)

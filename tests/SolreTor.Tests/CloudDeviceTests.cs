@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Net.Http.Headers;
 using Microsoft.Maui.Storage;
 using SolreTor.Host;
@@ -88,14 +89,17 @@ public class CloudDeviceTests
         await using var server = await BackendServer.StartAsync();
         using var host = await LoggedInAsync(server);
         await host.TapAsync("Devices");
-        await host.WaitForPageAsync<DeviceList>();
+        var page = await host.WaitForPageAsync<DeviceList>();
         await host.WaitUntilAsync(() => host.Texts().Contains("(1/2)"));
         Assert.Contains(host.Texts(), t => t.Contains("SLT-100001"));
         Assert.DoesNotContain(host.Texts(), t => t.Contains("SLT-300009"));
+        var notified = new List<string>(); // what bindings to the page hear
+        await host.RunAsync(() => ((INotifyPropertyChanged)page).PropertyChanged += (_, e) => notified.Add(e.PropertyName));
 
         await host.TapAsync("next.png");
         await host.WaitUntilAsync(() => host.Texts().Contains("(2/2)"));
         Assert.Contains(host.Texts(), t => t.Contains("SLT-300009"));
+        Assert.Contains(nameof(DeviceList.IsNavigationVisible), notified);
         Assert.DoesNotContain(host.Texts(), t => t.Contains("SLT-100001"));
 
         await host.TapAsync("next.png");
@@ -114,6 +118,25 @@ public class CloudDeviceTests
             new StringContent("""{"deviceIdentity":"SLT-200001","serialKey":"3C71BF9A12F4"}""", System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
         await host.TapAsync("Refresh");
         await host.WaitUntilAsync(() => host.Texts().Any(t => t.Contains("SLT-200001")));
+    }
+
+    [Fact]
+    public async Task LeavingDeviceListWhileItLoadsShowsNoError()
+    {
+        await using var server = await BackendServer.StartAsync();
+        using var host = await LoggedInAsync(server);
+        DeviceList page = null;
+
+        host.Answer("Yes");
+        await host.RunAsync(() =>
+        {
+            _ = host.CurrentPage.Navigation.PushAsync(page = new DeviceList()); // its load starts
+            _ = host.BackAsync(); // and the back key comes before the reply
+        });
+        await host.WaitUntilAsync(() => !page.IsBusy);
+
+        Assert.Contains("Confirm | Are you sure you want to go back? | Yes, No", host.Alerts);
+        Assert.True(host.CurrentPage is MainPage, host.Describe(host.CurrentPage));
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using System.Reflection;
 using Microsoft.Maui.Storage;
 using SolreTor.Host;
 using SolreTor.Server;
+using SolreTor.Services;
 using SolreTor.View;
 using SolreTor.View.Controls;
 
@@ -131,6 +132,21 @@ public class DeviceDashboardTests
         await host.WaitUntilAsync(() => grid.DynamicHeaders.Count == 2);
         Assert.Equal(new[] { "temperature", "ph" }, grid.DynamicHeaders);
         Assert.Equal(new[] { "20.9", "7.15" }, grid.TelemetryGridData[0].DynamicPropertyList.Select(c => c.Value));
+    }
+
+    [Fact]
+    public async Task LeftDashboardTakesNoMoreTelemetryUpdates()
+    {
+        await using var server = await BackendServer.StartAsync();
+        using var host = await LogInAndOpenDashboardAsync(server);
+        var chart = Field<TelemetryChartView>(host.CurrentPage, "TelemetryChart");
+        await host.BackAsync();
+        await host.WaitForPageAsync<MainPage>();
+        var shown = chart.TelemetryData;
+
+        await host.RunAsync(() => TelemetryDataService.UpdateData(TelemetryDataService.LatestTelemetryData));
+
+        Assert.Same(shown, chart.TelemetryData);
     }
 
     [Fact]

@@ -40,7 +40,7 @@ public class LoginTests
     }
 
     [Fact]
-    public async Task WrongPasswordKeepsTheUserOnLoginPageWithThePopup()
+    public async Task WrongPasswordKeepsTheUserOnLoginPageWithThePopupAndARetryLogsIn()
     {
         Preferences.Clear();
         await using var server = await BackendServer.StartAsync();
@@ -53,6 +53,9 @@ public class LoginTests
         await host.TapAsync("OK");
         await host.WaitForPageAsync<LoginPage>();
         Assert.Empty(Preferences.Get("accessToken", string.Empty));
+
+        await LogInAsync(host, "123qwe"); // the tenant header goes out once, not once a try
+        await host.WaitForPageAsync<MainPage>();
     }
 
     [Fact]

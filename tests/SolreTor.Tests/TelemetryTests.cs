@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using Microsoft.Maui.Storage;
 using SolreTor.Host;
 using SolreTor.Model;
+using SolreTor.Pages;
 using SolreTor.Server;
 using SolreTor.Services;
 using SolreTor.View.Controls;
@@ -79,18 +80,22 @@ public class TelemetryTests
     }
 
     [Fact]
-    public async Task ChartDrawsLineAreaAndBarChartsFromItsData()
+    public async Task ChartDrawsLineAreaAndBarChartsFromItsDataEvenFlatOrAtOneTimestamp()
     {
         using var host = await HeadlessHost.StartAsync();
         var chart = await ShowAsync(host, () => new TelemetryChartView());
         var container = chart.FindByName<Grid>("ChartContainer");
         var start = new DateTime(2026, 1, 1, 12, 0, 0);
         await host.RunAsync(() => container.Layout(new Rect(0, 0, 600, 420)));
-        await host.RunAsync(() => chart.UpdateData(new ObservableCollection<TelemetryDataPoint>(
-            new[] { 3.0, 9.0, 6.0 }.Select((v, i) => new TelemetryDataPoint { PropertyName = "temperature", Timestamp = start.AddMinutes(i), Value = v }))));
+        Task Show(params double[] values) => host.RunAsync(() => chart.UpdateData(new ObservableCollection<TelemetryDataPoint>(
+            values.Select((v, i) => new TelemetryDataPoint { PropertyName = "temperature", Timestamp = start.AddMinutes(i), Value = v }))));
         int Dots() => container.Children.OfType<BoxView>().Count(b => b.WidthRequest == 6 && b.HeightRequest == 6);
+        IEnumerable<Point> Drawn() => container.Children.OfType<BoxView>().Select(b => new Point(b.TranslationX, b.TranslationY + b.HeightRequest))
+            .Concat(container.Children.OfType<GraphicsView>().SelectMany(g => ((AreaDrawable)g.Drawable).Points));
 
+        await Show(3.0, 9.0, 6.0);
         Assert.Equal(3, Dots());
+        Assert.Equal(2, container.Children.OfType<BoxView>().Count(b => b.HeightRequest == 2 && b.AnchorX == 0)); // the last point's segment too
 
         await host.TapAsync("Area Chart");
         Assert.Contains(container.Children, c => c is GraphicsView);
@@ -98,6 +103,68 @@ public class TelemetryTests
         await host.TapAsync("Bar Chart");
         Assert.Equal(0, Dots());
         Assert.Equal(3, container.Children.OfType<BoxView>().Count(b => b.CornerRadius == new CornerRadius(2)));
+
+        foreach (var type in new[] { "Line Chart", "Area Chart", "Bar Chart" })
+        {
+            await host.TapAsync(type);
+            foreach (var values in new[] { new[] { 0.0, 0.0 }, new[] { 3.0 } }) // all zero; a single timestamp
+            {
+                await Show(values);
+                Assert.All(Drawn(), p => Assert.True(double.IsFinite(p.X) && double.IsFinite(p.Y), $"{type}, {values.Length} point(s): {p}"));
+            }
+        }
+        await host.TapAsync("Area Chart");
+        await Show(0.0, 0.0);
+        Assert.Contains(container.Children, c => c is GraphicsView); // two timestamps are neighbours, not a gap
+
+        await host.RunAsync(() => chart.UpdateData(new ObservableCollection<TelemetryDataPoint>()));
+        Assert.Equal(0, Dots());
+    }
+
+    [Fact]
+    public async Task OverlayShownWhileItFadesOutStaysOver()
+    {
+        using var host = await HeadlessHost.StartAsync();
+        var overlay = await ShowAsync(host, () => new LoadingOverlay());
+        await host.RunAsync(() => overlay.ShowAsync());
+
+        await host.RunAsync(async () =>
+        {
+            var hide = overlay.HideAsync();
+            await Task.Delay(50);
+            await overlay.ShowAsync();
+            await hide;
+        });
+
+        Assert.True(overlay.FindByName<Grid>("OverlayGrid").IsVisible);
+        Assert.False(overlay.InputTransparent);
+    }
+
+    [Fact]
+    public async Task SixHourIntervalAndSumAggregationAreSentAndKeptForTheNextVisit()
+    {
+        await using var server = await BackendServer.StartAsync();
+        using var host = await StartLoggedInAsync(server);
+        await ShowAsync(host, () => new TelemetryChartView { Device = Device });
+        await OpenMenuAsync(host);
+        await host.TickAsync("PropertiesCollectionView", "ph");
+        await host.TapAsync("6h");
+        await host.TapAsync("SUM");
+
+        async Task ApplyAsync()
+        {
+            TelemetryDataService.LatestTelemetryData = null;
+            await host.TapAsync("Apply");
+            await host.WaitUntilAsync(() => TelemetryDataService.LatestTelemetryData != null && host.CurrentPage is not ChartMenuModal);
+            Assert.Single(TelemetryDataService.LatestTelemetryData.Result.Timestamps); // one step of 360 minutes, not three of 1
+            var saved = ChartMenuModal.GetSavedSettings(DeviceName);
+            Assert.Equal(("6h", "SUM"), (saved.Interval, saved.Aggregation));
+        }
+
+        await ApplyAsync();
+        await OpenMenuAsync(host);
+        await Task.Delay(300); // the menu puts the saved interval back 50 ms after it opens
+        await ApplyAsync();
     }
 
     [Fact]
@@ -116,6 +183,9 @@ public class TelemetryTests
         var map = view.FindByName<WebView>("LocationMap");
         Assert.Contains("updateMapType('satellite')", ((HtmlWebViewSource)map.Source).Html);
         Assert.Equal(Colors.White, view.FindByName<Button>("SatelliteButton").TextColor);
+
+        await host.RunAsync(() => view.UpdateLocationData(new LocationDetails { Title = "North Plant", SubTitle = "Pump house 2\nGate B", Location = location.SiteLocationDetails.Location }));
+        Assert.Contains(@"<br>Pump house 2\nGate B')", ((HtmlWebViewSource)map.Source).Html); // the line break stays inside the script's string
     }
 
     [Fact]

@@ -235,10 +235,7 @@ public partial class ChartMenuModal : ContentPage
                 // Create or reuse SignalR service
                 if (_signalRService == null)
                 {
-                    // The cast returns null unless _logger actually is an
-                    // ILogger<TelemetrySignalRService>, so the service may be built with a null
-                    // logger.
-                    _signalRService = new TelemetrySignalRService(_logger as ILogger<TelemetrySignalRService>);
+                    _signalRService = new TelemetrySignalRService(ServiceHelper.GetService<ILogger<TelemetrySignalRService>>());
 
                     // Set up event handler for telemetry
                     _signalRService.OnTelemetryReceived += OnTelemetryDataReceived;
@@ -481,6 +478,7 @@ public partial class ChartMenuModal : ContentPage
             "20m" => 20,
             "30m" => 30,
             "1h" => 60,
+            "6h" => 360,
             _ => 1  // Default to 1 minute
         };
     }

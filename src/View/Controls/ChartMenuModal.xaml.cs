@@ -75,7 +75,7 @@ public partial class ChartMenuModal : ContentPage
         {
             // Get logger and SignalR service
             _logger = ServiceHelper.GetService<ILogger<ChartMenuModal>>();
-            _signalRService = new TelemetrySignalRService(_logger as ILogger<TelemetrySignalRService>);
+            _signalRService = new TelemetrySignalRService(ServiceHelper.GetService<ILogger<TelemetrySignalRService>>());
 
             // Subscribe to telemetry updates
             _signalRService.OnTelemetryReceived += OnTelemetryDataReceived;
@@ -125,7 +125,8 @@ public partial class ChartMenuModal : ContentPage
         {
             "AVG",
             "MAX",
-            "MIN"
+            "MIN",
+            "SUM"
         };
 
         IntervalOptions = new ObservableCollection<string>();
@@ -227,8 +228,6 @@ public partial class ChartMenuModal : ContentPage
         MaxButton.Style = Resources["ProcessingButtonUnselected"] as Style;
         SumButton.Style = Resources["ProcessingButtonUnselected"] as Style;
 
-        // "SUM" has a button but is not in AggregationOptions, so restoring it styles the button
-        // and leaves the picker unchanged.
         switch (aggregation)
         {
             case "AVG":
@@ -248,11 +247,16 @@ public partial class ChartMenuModal : ContentPage
 
     private void SetIntervalFromSettings(string interval)
     {
-        // Set picker value
+        // Set picker value; one not in the list (a button's, such as "6h") clears the picker, so
+        // the button chosen below counts, as when it is tapped
         int intervalIndex = IntervalOptions.IndexOf(interval);
         if (intervalIndex >= 0)
         {
             IntervalPicker.SelectedIndex = intervalIndex;
+        }
+        else
+        {
+            IntervalPicker.SelectedIndex = -1;
         }
 
         // Update button styles
@@ -348,7 +352,7 @@ public partial class ChartMenuModal : ContentPage
             // Update the interval picker (handling special cases like "6h")
             string pickerValue = MapButtonTextToInterval(buttonText);
             // Setting SelectedItem to a value that is not in the current IntervalOptions list
-            // leaves the picker selection unchanged.
+            // clears the picker, and GetSelectedInterval then takes this button.
             IntervalPicker.SelectedItem = pickerValue;
         }
     }

@@ -1,5 +1,7 @@
 using System;
 using System.Globalization;
+using System.Net;
+using System.Web;
 using SolreTor.Model;
 using CommunityToolkit.Maui.Views;
 using CommunityToolkit.Maui.Extensions;
@@ -143,9 +145,9 @@ public partial class GpsLocationView : ContentView
 
 	private void UpdateMap()
 	{
-		// Escape any quotes in the text
-		string escapedTitle = currentTitle.Replace("'", "\\'").Replace("\"", "\\\"");
-		string escapedSubtitle = currentSubtitle.Replace("'", "\\'").Replace("\"", "\\\"");
+		// The text goes into the popup's HTML inside a script string: encode it for both
+		string escapedTitle = HttpUtility.JavaScriptStringEncode(WebUtility.HtmlEncode(currentTitle));
+		string escapedSubtitle = HttpUtility.JavaScriptStringEncode(WebUtility.HtmlEncode(currentSubtitle));
 		
 		string html = string.Format(CultureInfo.InvariantCulture, htmlTemplate, currentLatitude, currentLongitude, currentMapType, 
 			escapedTitle, escapedSubtitle);

@@ -28,8 +28,9 @@ public partial class LoadingOverlay : ContentView
     public async Task HideAsync()
     {
         // The overlay fades out before it disables itself, so the content stays covered until the
-        // overlay is invisible.
-        await this.FadeTo(0, 200, Easing.Linear);
+        // overlay is invisible. A Show during the fade cancels it, and the overlay stays.
+        if (await this.FadeTo(0, 200, Easing.Linear))
+            return;
 
         OverlayGrid.IsVisible = false;
         OverlayGrid.IsEnabled = false;

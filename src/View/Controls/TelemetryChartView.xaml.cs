@@ -334,10 +334,10 @@ namespace SolreTor.View.Controls
                 double yAxisMin = Math.Floor(minValue / GridLineCount) * GridLineCount;
                 // Both bounds snap outward to multiples of GridLineCount (6). For values 3.2 to
                 // 17.5 the axis runs 0 to 18. If every value is a multiple of 6 and all are equal,
-                // say all 12, min and max both stay 12, and the later division by (yAxisMax -
-                // yAxisMin) divides by zero, which in double math gives NaN or infinity positions
-                // rather than an exception.
+                // say all 12, min and max both stay 12; the axis then runs 12 to 18, so the later
+                // division by (yAxisMax - yAxisMin) never divides by zero.
                 double yAxisMax = Math.Ceiling(maxValue / GridLineCount) * GridLineCount;
+                if (yAxisMax == yAxisMin) yAxisMax += GridLineCount;
 
                 // تحديد الوقت الدنيا والقصوى
                 var allTimestamps = TelemetryData.Select(p => p.Timestamp).Distinct().OrderBy(t => t).ToList();
@@ -382,7 +382,7 @@ namespace SolreTor.View.Controls
                         }
 
                         // حساب الموقع على محور X
-                        double x = 20 + (allTimestamps.IndexOf(point.Timestamp) * containerWidth / (allTimestamps.Count - 1));
+                        double x = 20 + (allTimestamps.IndexOf(point.Timestamp) * containerWidth / Math.Max(allTimestamps.Count - 1, 1));
 
                         // حساب الموقع على محور Y (معكوس)
                         double y = containerHeight - ((point.Value - yAxisMin) / (yAxisMax - yAxisMin) * containerHeight);
@@ -390,10 +390,9 @@ namespace SolreTor.View.Controls
                         dataValues.Add(point.Value);
 
                         // Despite the name, this is true whenever any later point in the series is
-                        // non-NaN. Because NaN points were already skipped and reset lastPoint,
-                        // the connecting line is drawn only when a valid point both precedes and
-                        // follows in the run; the final point of a series gets no incoming
-                        // segment.
+                        // non-NaN. The connecting line does not depend on it: NaN points were
+                        // already skipped and reset lastPoint, so each valid point is joined to
+                        // the valid point just before it, the final point included.
                         bool isPeakOrValley = false;
 
                         // تحقق من النقاط التالية
@@ -423,7 +422,7 @@ namespace SolreTor.View.Controls
                         Console.WriteLine($"Marker added to container. Children count: {ChartContainer.Children.Count}");
 
                         // رسم خط بين النقاط
-                        if (lastPoint.HasValue && isPeakOrValley)
+                        if (lastPoint.HasValue)
                         {
                             // حساب المسافة والزاوية بين النقطتين
                             double distance = Math.Sqrt(Math.Pow(x - lastPoint.Value.X, 2) +
@@ -547,6 +546,7 @@ namespace SolreTor.View.Controls
                 // تقريب للعدد الصحيح لتحسين تسميات المحور
                 double yAxisMin = Math.Floor(minValue / GridLineCount) * GridLineCount;
                 double yAxisMax = Math.Ceiling(maxValue / GridLineCount) * GridLineCount;
+                if (yAxisMax == yAxisMin) yAxisMax += GridLineCount; // all readings zero
 
                 // تحديد الوقت الدنيا والقصوى
                 var allTimestamps = TelemetryData.Select(p => p.Timestamp).Distinct().OrderBy(t => t).ToList();
@@ -613,13 +613,13 @@ namespace SolreTor.View.Controls
                         }
 
                         // حساب الإحداثيات
-                        double x = 20 + (allTimestamps.IndexOf(point.Timestamp) * containerWidth / (allTimestamps.Count - 1));
+                        double x = 20 + (allTimestamps.IndexOf(point.Timestamp) * containerWidth / Math.Max(allTimestamps.Count - 1, 1));
                         double y = containerHeight - ((point.Value - yAxisMin) / (yAxisMax - yAxisMin) * containerHeight);
 
                         // إذا لم يكن لدينا مقطع حالي أو كان هناك فجوة كبيرة في الوقت
                         if (currentSegment == null || lastDataPoint == null ||
                             (lastDataPoint.HasValue &&
-                             Math.Abs(x - lastDataPoint.Value.X) > (containerWidth / allTimestamps.Count * 1.5)))
+                             Math.Abs(x - lastDataPoint.Value.X) > (containerWidth / (allTimestamps.Count - 1) * 1.5)))
                         {
                             // إنهاء المقطع السابق إذا كان موجودًا
                             if (currentSegment != null && currentSegment.Count > 0)
@@ -825,6 +825,7 @@ namespace SolreTor.View.Controls
                 // تقريب للعدد الصحيح لتحسين تسميات المحور
                 double yAxisMin = Math.Floor(minValue / GridLineCount) * GridLineCount;
                 double yAxisMax = Math.Ceiling(maxValue / GridLineCount) * GridLineCount;
+                if (yAxisMax == yAxisMin) yAxisMax += GridLineCount; // all readings zero
 
                 // تحديد الوقت الدنيا والقصوى
                 var allTimestamps = TelemetryData.Select(p => p.Timestamp).Distinct().OrderBy(t => t).ToList();
@@ -1270,6 +1271,7 @@ namespace SolreTor.View.Controls
                 TelemetryData = new ObservableCollection<TelemetryDataPoint>();
                 telemetryColors.Clear();
                 UpdateLegend();
+                UpdateChartDisplay();
                 return;
             }
 

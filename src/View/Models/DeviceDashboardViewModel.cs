@@ -177,6 +177,7 @@ namespace SolreTor.View.Models
             }
             catch (Exception ex)
             {
+                IsLoading = false;
                 HandleError(operation_id, ex);
             }
         }
