@@ -2,7 +2,8 @@
 // adapter that "discovers" the simulated peripherals described in Ble/devices.json (beside the
 // app's assembly). A write to a characteristic sets the reply the file gives for that command
 // (or, for a command the file does not list, what was written) as the value of that
-// characteristic, or of the one the reply names with "on"; ReadAsync returns that value.
+// characteristic, or of the one the reply names with "on"; ReadAsync returns that value, with the
+// characteristic's read status (0, success, unless the file or a test sets another GATT status).
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -181,10 +182,14 @@ namespace Plugin.BLE
             this.device = device;
             this.data = data;
             Id = Guid.Parse(data.Id);
+            ReadStatus = data.ReadStatus;
         }
 
         public Guid Id { get; }
         public bool CanWrite => data.CanWrite;
+
+        /// <summary>The GATT status each read reports: 0 is success, e.g. 133 a failed link.</summary>
+        public int ReadStatus { get; set; }
 
         /// <summary>Every write, in order, as ASCII text.</summary>
         public List<string> Written { get; } = new();
@@ -215,7 +220,7 @@ namespace Plugin.BLE
         public Task<(byte[] data, int resultCode)> ReadAsync()
         {
             EnsureConnected();
-            return Task.FromResult((value, 0));
+            return Task.FromResult((value, ReadStatus));
         }
 
         void EnsureConnected()
@@ -249,6 +254,7 @@ namespace Plugin.BLE
         {
             public string Id { get; set; }
             public bool CanWrite { get; set; }
+            public int ReadStatus { get; set; }
             public List<Rule> Replies { get; set; } = new();
         }
 
