@@ -173,6 +173,7 @@ public partial class ConfigurePage : ContentPage, INotifyPropertyChanged
                             //If bluetooth connection is disconnected
                             await DisplayAlert("Error", $"Read failed with code: {ble_read_c1}", "OK");
                             await Navigation.PopAsync();
+                            return;
                         }
 
                         CustomPopup customPopup = new CustomPopup(Encoding.ASCII.GetString(read_data_c1), false);
@@ -214,6 +215,7 @@ public partial class ConfigurePage : ContentPage, INotifyPropertyChanged
                                 await DisplayAlert("Info", $"PCB config Acknowledgment not recieved. Please check PCB is configure correctly: {ble_read}", "OK");
                                 IsBusy = false;
                                 await Navigation.PopAsync();
+                                return;
                             }
                             Console.WriteLine($"read=={read_charecter.Id}");
                             String result = Encoding.ASCII.GetString(read_data);
@@ -680,7 +682,7 @@ public partial class ConfigurePage : ContentPage, INotifyPropertyChanged
     protected override bool OnBackButtonPressed()
     {
         IsBusy = false;
-        this.Navigation.PushAsync(new View.MainPage());
+        this.Navigation.PopToRootAsync(); // MainPage is the root
         return true;  // Prevent the default back navigation
     }
 

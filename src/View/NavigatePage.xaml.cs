@@ -130,30 +130,38 @@ public partial class NavigatePage : ContentPage
     }
     private async void Configure_Clicked(object sender, EventArgs e)
     {
-        IsBusy = true;
-        // The last service and its last characteristic are taken as the command channel; an empty
-        // list throws here, and unlike Sensor_Details this handler has no catch, so IsBusy stays
-        // true.
-        IReadOnlyList<IService> services = await _device.GetServicesAsync();
-        _services = services;
-        Console.WriteLine("service1===" + _services[_services.Count - 1].Id.ToString());
-        _service = await _device.GetServiceAsync(_services[_services.Count - 1].Id);
-        IReadOnlyList<ICharacteristic> characteristics;
-        characteristics = await _service.GetCharacteristicsAsync();
-        Console.WriteLine("service2====" + characteristics[characteristics.Count - 1].Id.ToString());
+        try
+        {
+            IsBusy = true;
+            // The last service and its last characteristic are taken as the command channel; an
+            // empty list throws here, and the catch reports it as an alert.
+            IReadOnlyList<IService> services = await _device.GetServicesAsync();
+            _services = services;
+            Console.WriteLine("service1===" + _services[_services.Count - 1].Id.ToString());
+            _service = await _device.GetServiceAsync(_services[_services.Count - 1].Id);
+            IReadOnlyList<ICharacteristic> characteristics;
+            characteristics = await _service.GetCharacteristicsAsync();
+            Console.WriteLine("service2====" + characteristics[characteristics.Count - 1].Id.ToString());
 
-        ICharacteristic characteristic = await _service.GetCharacteristicAsync(characteristics[characteristics.Count - 1].Id);
-        // The ASCII byte "2" selects configuration mode on the sensor; Sensor_Details sends "1" on
-        // the same characteristic.
-        byte[] val = Encoding.ASCII.GetBytes("2");
+            ICharacteristic characteristic = await _service.GetCharacteristicAsync(characteristics[characteristics.Count - 1].Id);
+            // The ASCII byte "2" selects configuration mode on the sensor; Sensor_Details sends "1" on
+            // the same characteristic.
+            byte[] val = Encoding.ASCII.GetBytes("2");
 
-        await characteristic.WriteAsync(val);
-        // PK_Clicked is async void and is not awaited, so the primary key fetch and its alert run
-        // alongside the page push below.
-        PK_Clicked();
+            await characteristic.WriteAsync(val);
+            // PK_Clicked is async void and is not awaited, so the primary key fetch and its alert run
+            // alongside the page push below.
+            PK_Clicked();
 
-        await Navigation.PushAsync(new ConfigurePage());
+            await Navigation.PushAsync(new ConfigurePage());
+        }
+        catch (Exception ex)
+        {
+            Analytics.TrackEvent(ex.Message);
 
+            IsBusy = false;
+            await DisplayAlert("Navigation", ex.Message, "OK");
+        }
     }
     private async void Sensor_Details(object sender, EventArgs e)
     {
@@ -204,6 +212,7 @@ public partial class NavigatePage : ContentPage
         catch (Exception ex)
         {
             Console.WriteLine("Error in Sensor_Details: " + ex.Message);
+            await DisplayAlert("Navigation", ex.Message, "OK");
         }
         finally
         {

@@ -14,6 +14,7 @@ public partial class NetworkCheckPage : ContentPage
     private int _currentProgress = 0;
     private int _totalSteps = 0;
     private bool _hasAnyFailures = false;
+    private int _checkNumber = 0; // the running check's; Retry starts a newer one, and the older stops
     public NetworkCheckPage (ICharacteristic readCharacteristic)
 	{
 		InitializeComponent();
@@ -22,7 +23,7 @@ public partial class NetworkCheckPage : ContentPage
     }
     private async void PerformNetworkCheck()
     {
-        
+        var check = ++_checkNumber;
         try
         {
 
@@ -45,6 +46,7 @@ public partial class NetworkCheckPage : ContentPage
             // its self-test. The back button stays blocked during this wait because _dataReceived
             // is still false.
             await Task.Delay(TimeSpan.FromSeconds(80)); 
+            if (check != _checkNumber) return;
 
             int verificationTimeout = 20000;
 
@@ -114,6 +116,7 @@ public partial class NetworkCheckPage : ContentPage
 
 
                         await Task.Delay(300);
+                        if (check != _checkNumber) return;
 
 
                         // Metric lines are checked before any failure keywords. They are shown in
@@ -185,18 +188,22 @@ public partial class NetworkCheckPage : ContentPage
                     UpdateProgress(100, true, false);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 _hasAnyFailures = true;
                 UpdateProgress(100, true, false);
+                AddResultToUI($"Error: {ex.Message}", "#DC3545", false);
             }
             finally
             {
-                LoadingIndicator.IsRunning = false;
-                LoadingIndicator.IsVisible = false;
                 // This runs after every outcome, including a timeout, so the back button is
-                // released once the check ends.
-                _dataReceived = true;
+                // released once the check ends, unless a newer check has taken the page over.
+                if (check == _checkNumber)
+                {
+                    LoadingIndicator.IsRunning = false;
+                    LoadingIndicator.IsVisible = false;
+                    _dataReceived = true;
+                }
             }
         }
         catch (Exception ex)
@@ -339,8 +346,8 @@ public partial class NetworkCheckPage : ContentPage
     }
     /// <summary>
     /// This loop sends GET_RSSI, waits 3 seconds, then reads the reply from the same
-    /// characteristic. It stops when _isReading is cleared, either by leaving the page or by a
-    /// restart, or on the first exception.
+    /// characteristic. It stops when _isReading is cleared, either by leaving the page, by a retry
+    /// or by a restart, or on the first exception.
     /// </summary>
     private async Task ReadDynamicValuesAsync()
     {
@@ -358,6 +365,7 @@ public partial class NetworkCheckPage : ContentPage
 
                 await _readCharacteristic.WriteAsync(write);
                 await Task.Delay(TimeSpan.FromSeconds(3));
+                if (!_isReading) break; // stopped meanwhile: the reply is no longer GET_RSSI's
 
 
                 var (readArray, readBytes) = await _readCharacteristic.ReadAsync();
@@ -426,12 +434,20 @@ public partial class NetworkCheckPage : ContentPage
 
     private async void restart(object sender, EventArgs e)
     {
-        // Polling is stopped before RESTART is written. The loop may still finish the cycle it is
-        // in.
+        // Polling is stopped before RESTART is written. The loop ends after the wait it is in,
+        // without reading.
         _isReading = false;
         var responseData = "RESTART";
         var cwrite = Encoding.ASCII.GetBytes(responseData);
-        await _readCharacteristic.WriteAsync(cwrite);
+        try
+        {
+            await _readCharacteristic.WriteAsync(cwrite);
+        }
+        catch (Exception ex)
+        {
+            await DisplayAlert("Error", "Failed to send restart command: " + ex.Message, "OK");
+            return;
+        }
 
         // This opens the system Bluetooth settings and removes the stored device preferences. The
         // next pairing then starts from MainPage without any saved state.

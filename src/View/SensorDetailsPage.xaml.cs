@@ -59,13 +59,14 @@ namespace SolreTor.View
                 var deviceId = Preferences.Get("DEVICE_ID", string.Empty);
                 _device = _adapter.ConnectedDevices.FirstOrDefault(d => d.Id.ToString() == deviceId);
 
-                // After the not-connected alert and navigation, the method carries on. `_device`
-                // stays null in that case.
+                // Without the device the page cannot work: BluetoothPage takes its place.
                 if (_device == null || !_adapter.ConnectedDevices.Contains(_device))
                 {
                     logger.LogWarning("Device not connected");
                     await DisplayAlert("Device", "Device Not Connected", "OK");
                     await Navigation.PushAsync(new BluetoothPage());
+                    Navigation.RemovePage(this);
+                    return;
                 }
                 long bytesAllocated = GC.GetTotalMemory(false);
                 logger.LogInformation($"Total memory allocated now: {bytesAllocated} bytes,\nPhone Unique ID: {phone_uniqueId},\nOperation ID:{operation_id}");
@@ -254,7 +255,7 @@ namespace SolreTor.View
                         logger.LogInformation("Creating UI for sensor: " + property.Key);
 
                         // Create sensor card for this sensor
-                        CreateSensorCard(property.Key, property.Value);
+                        CreateSensorCard(property.Key, ParseJsonIfNeeded(property.Value));
                         displayedSensors++;
                     }
                     catch (Exception ex)
@@ -769,9 +770,10 @@ namespace SolreTor.View
 
             await Navigation.PushAsync(sensorResultPage);
 
-            // The polling loop runs on a thread-pool thread, not the UI thread. It keeps cycling
-            // until the results page cancels the token it was given.
-            _ = Task.Run(async () =>
+            // The polling loop runs on the UI thread, which its alerts, popups and navigation need;
+            // it waits without blocking it. It keeps cycling until the results page cancels the
+            // token it was given.
+            _ = Dispatcher.DispatchAsync(async () =>
             {
                 // Cancellation is checked only here, at the top of the loop. A cycle that has
                 // already started sends every enabled sensor and waits its delays before the loop
@@ -786,12 +788,12 @@ namespace SolreTor.View
                         // Process each sensor individually
                         foreach (var property in sensorProperties)
                         {
-                            // Only values that are already JSON objects are tested here. A sensor
-                            // stored as a JSON string is never parsed in this loop, so it is never
-                            // sent, even if the card view counted it as active.
-                            if (property.Value.Type == JTokenType.Object)
+                            // A sensor stored as a JSON string is parsed first, as the card view
+                            // does.
+                            var sensorValue = ParseJsonIfNeeded(property.Value);
+                            if (sensorValue.Type == JTokenType.Object)
                             {
-                                var sensorObject = (JObject)property.Value;
+                                var sensorObject = (JObject)sensorValue;
 
                                 // Check if sensor is enabled - Add null checks
                                 bool isEnabled = false;
@@ -809,8 +811,10 @@ namespace SolreTor.View
                                     string propKeyLower = prop.Key?.ToLower() ?? "";
                                     string propValue = prop.Value?.ToString(); // This can be null, so we handle it
 
-                                    // Check for enabled flag
-                                    if (propKeyLower.Contains("flag") && propValue == "1")
+                                    // Check for enabled flag, by the card view's rule
+                                    string propValueLower = propValue?.ToLower() ?? "";
+                                    if ((propKeyLower.Contains("flag") || propKeyLower.Contains("active") || propKeyLower.Contains("enabled") || propKeyLower.Contains("status")) &&
+                                        (propValueLower == "1" || propValueLower == "true" || propValueLower == "active" || propValueLower == "enabled"))
                                     {
                                         isEnabled = true;
                                     }
@@ -856,8 +860,10 @@ namespace SolreTor.View
 
                                     allSensorDetails.AppendLine(sensorDetails);
 
-                                    // Send and get response
+                                    // Send and get response; null: the read failed and the results
+                                    // page was closed, so the test ends
                                     string response = await sensor_send(sensorDetails);
+                                    if (response == null) return;
                                     System.Console.WriteLine("allReadData===" + response);
 
                                     allReadData.AppendLine(response);
@@ -965,12 +971,12 @@ namespace SolreTor.View
                 // The read is a single snapshot taken after the fixed wait. A reply that arrives
                 // later is only seen on the next cycle's read.
                 var (read_data, result) = await read_characteristic.ReadAsync();
-                // A non-zero result shows an alert, but decoding still continues with whatever
-                // bytes were returned.
+                // A non-zero result shows an alert and closes the results page.
                 if (result != 0)
                 {
                     await DisplayAlert("Error", $"Read failed with code: {result}", "OK");
-                    Navigation.PopAsync();
+                    await Navigation.PopAsync();
+                    return null;
                 }
                 long bytesAllocated = GC.GetTotalMemory(false);
                 logger.LogInformation($"Total memory allocated now: {bytesAllocated} bytes,\nPhone Unique ID: {phone_uniqueId},\nOperation ID:{operation_id}");

@@ -38,6 +38,7 @@ public partial class SensorResultPage : ContentPage
     private bool isLoading;
     private string _phoneUniqueId = Preferences.Get("UniqueIdKey", string.Empty);
     private bool _isInitialLoad = true;
+    private Action? _loadTab; // the tab on show, built again when new results arrive
 
     public SensorResultPage(IDevice device, string sensorDetails, string readData, CancellationTokenSource cancellationTokenSource)
     {
@@ -268,6 +269,7 @@ public partial class SensorResultPage : ContentPage
 
             IsLoading = false;
             OnPropertyChanged(nameof(ReadDataItems));
+            _loadTab?.Invoke();
             });
         }
         catch (Exception ex)
@@ -288,6 +290,7 @@ public partial class SensorResultPage : ContentPage
         ConfigurationTab.TextColor = Colors.White;
         ReadingsTab.BackgroundColor = Colors.White;
         ReadingsTab.TextColor = Colors.Black;
+        _loadTab = LoadConfigurationUI;
         LoadConfigurationUI();
     }
 
@@ -297,6 +300,7 @@ public partial class SensorResultPage : ContentPage
         ReadingsTab.TextColor = Colors.White;
         ConfigurationTab.BackgroundColor = Colors.White;
         ConfigurationTab.TextColor = Colors.Black;
+        _loadTab = LoadReadingsUI;
         LoadReadingsUI();
     }
    private async void OnCancelButtonClicked(object sender, EventArgs e)
@@ -348,7 +352,7 @@ public partial class SensorResultPage : ContentPage
             if (result)
             {
                 _cancellationTokenSource?.Cancel();
-                await Navigation.PushAsync(new MainPage());
+                await Navigation.PopToRootAsync(); // MainPage is the root
             }
         });
         return true; // Prevent default back behavior

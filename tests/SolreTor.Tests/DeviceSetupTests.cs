@@ -15,11 +15,11 @@ public class DeviceSetupTests
     IDevice controller;
 
     /// <summary>
-    /// Logs in on LoginPage, connects the controller and stores what BluetoothPage stores, chooses
-    /// the cloud device as DeviceList does (its prefs and its listing call, which gives the shared
-    /// client its token), then opens "Copy configuration".
+    /// Logs in on LoginPage, connects the controller (or <paramref name="device"/>) and stores what
+    /// BluetoothPage stores, chooses the cloud device as DeviceList does (its prefs and its listing
+    /// call, which gives the shared client its token), then opens "Copy configuration".
     /// </summary>
-    async Task<HeadlessHost> OpenNavigatePageAsync(BackendServer server, long deviceId = 1, string deviceIdentity = "SLT-100001")
+    async Task<HeadlessHost> OpenNavigatePageAsync(BackendServer server, long deviceId = 1, string deviceIdentity = "SLT-100001", Guid? device = null)
     {
         Preferences.Clear();
         Adapter.Reset();
@@ -29,7 +29,7 @@ public class DeviceSetupTests
         await LoginTests.LogInAsync(host, "123qwe");
         await host.WaitForPageAsync<MainPage>();
 
-        controller = await Adapter.ConnectToKnownDeviceAsync(ControllerId);
+        controller = await Adapter.ConnectToKnownDeviceAsync(device ?? ControllerId);
         Preferences.Set("DEVICE_ID", controller.Id.ToString());
         Preferences.Set("DEVICE_NAME", controller.Name);
         Preferences.Set("DeviceId", deviceId);
@@ -100,6 +100,46 @@ public class DeviceSetupTests
         await host.WaitForPageAsync<NetworkCheckPage>();
         Assert.Equal($"MyWifi,secret,60000,{PrimaryKey},SLT-100001,,###", (await CharacteristicAsync(2)).Written.Single());
         Assert.Equal("NETWORK_CHECK", (await CharacteristicAsync(1)).Written.Last());
+
+        await Adapter.DisconnectDeviceAsync(controller);
+        await host.TapAsync("Restart Network");
+        await host.WaitUntilAsync(() => host.Alerts.Contains("Error | Failed to send restart command: PCB2V6-3C71BF9A12F4 is not connected. | OK"));
+        Assert.IsType<NetworkCheckPage>(host.CurrentPage);
+    }
+
+    [Fact]
+    public async Task AFailedAcknowledgmentReadGoesBackAndNoFurther()
+    {
+        // The LoRa gateway: its last service has two characteristics, the second the acknowledgment.
+        await using var server = await BackendServer.StartAsync();
+        using var host = await OpenNavigatePageAsync(server, device: Guid.Parse("00000000-0000-0000-0000-D4E5F607A1B2"));
+        (await CharacteristicAsync(1)).ReadStatus = 133;
+
+        await ConfigureAsync(host, "Network Check");
+        await host.WaitUntilAsync(() => host.Alerts.Contains("Error | Read failed with code: 133 | OK"));
+        await host.WaitForPageAsync<NavigatePage>();
+        await Task.Delay(500);
+        Assert.IsType<NavigatePage>(host.CurrentPage);
+    }
+
+    [Fact]
+    public async Task ConfigureAndSensorDetailsWithTheControllerGone()
+    {
+        await using var server = await BackendServer.StartAsync();
+        using var host = await OpenNavigatePageAsync(server);
+        var sensors = await host.RunAsync(() => App.RestService.GetDeviceByDeviceIdentity("SLT-100001"));
+        await Adapter.DisconnectDeviceAsync(controller);
+
+        await host.TapAsync("Configure");
+        await host.WaitUntilAsync(() => host.Alerts.Contains("Navigation | PCB2V6-3C71BF9A12F4 is not connected. | OK"));
+        Assert.IsType<NavigatePage>(host.CurrentPage);
+
+        // As Sensor Details opens it when the controller drops during the backend lookup.
+        await host.RunAsync(() => host.CurrentPage.Navigation.PushAsync(new SensorDetailsPage(sensors)));
+        await host.WaitForPageAsync<BluetoothPage>();
+        Assert.Contains("Device | Device Not Connected | OK", host.Alerts);
+        await host.BackAsync();
+        await host.WaitForPageAsync<NavigatePage>();
     }
 
     [Fact]
@@ -161,10 +201,21 @@ public class DeviceSetupTests
         await host.WaitUntilAsync(() => host.Texts().Contains("RSSI: -67 dBm, RSRP: -95 dBm, RSRQ: -11 dB, SNR: 12 dB"));
         Assert.Equal("GET_RSSI", (await CharacteristicAsync(1)).Written.Last());
 
+        // Retry, and again while that check waits: the live reading stops at once, the back key
+        // stays blocked, and one report is listed.
+        await host.TapAsync("Retry");
         await host.TapAsync("Retry");
         Assert.Equal("NETWORK_CHECK", (await CharacteristicAsync(1)).Written.Last());
         await host.WaitUntilAsync(() => !host.Texts().Contains("SIM is ready."));
+        await Task.Delay(3500);
+        var page = (NetworkCheckPage)host.CurrentPage;
+        Assert.Equal("RSSI: -67 dBm, RSRP: -95 dBm, RSRQ: -11 dB, SNR: 12 dB", await host.RunAsync(() => page.FindByName<Label>("RssLabel").Text));
+        await host.BackAsync();
+        await host.WaitUntilAsync(() => host.Alerts.Count(a => a.StartsWith("Please Wait |")) == 2);
+        Assert.IsType<NetworkCheckPage>(host.CurrentPage);
         await host.WaitUntilAsync(() => host.Texts().Contains("Signal quality is good."), 110);
+        await host.WaitUntilAsync(() => host.Texts().Contains("RSSI: -67 dBm, RSRP: -95 dBm, RSRQ: -11 dB, SNR: 12 dB"));
+        Assert.Single(host.Texts(), "SIM is ready.");
         Assert.Equal("✓", host.Texts()[host.Texts().IndexOf("SIM is ready.") - 1]);
     }
 
@@ -178,10 +229,13 @@ public class DeviceSetupTests
 
         await host.TapAsync("Test Sensors");
         var page = await host.WaitForPageAsync<SensorResultPage>();
-        await host.WaitUntilAsync(() => page.ReadDataItems.Count > 0);
-        await host.TapAsync("Readings");
+        await host.WaitUntilAsync(() => host.Texts().Contains("Loading sensor data..."));
+        await host.WaitUntilAsync(() => !host.Texts().Contains("Loading sensor data..."));
+        await host.TapAsync("Readings"); // before the first readings: the tab shows them as they come
+        Assert.Contains("Please wait... (loading sensor readings)", host.Texts());
+        await host.WaitUntilAsync(() => host.Texts().Contains("ph: 7.02\ntemperature: 21.6"));
         Assert.Contains(page.ReadDataItems, r => r.Name == "PH_SENSOR" && r.Status == "Active");
-        Assert.Contains("ph: 7.02\ntemperature: 21.6", host.Texts());
+        await host.WaitUntilAsync(() => host.Texts().Contains("orp: 245.3\ntemperature: 21.4")); // enabled by "enabled": true
 
         await host.TapAsync("Go To Configure");
         await host.WaitForPageAsync<ConfigurePage>();
