@@ -109,6 +109,7 @@ public partial class BluetoothPage : ContentPage, IDisposable
                 // Request user to turn on Bluetooth
                 var request = new Android.Content.Intent(Android.Bluetooth.BluetoothAdapter.ActionRequestEnable);
                 Microsoft.Maui.ApplicationModel.Platform.CurrentActivity.StartActivity(request);
+                return;
             }
             // Medium accuracy with a 10 s limit. A null location returns before the list is
             // cleared, so earlier results stay visible.
@@ -125,16 +126,11 @@ public partial class BluetoothPage : ContentPage, IDisposable
 
             deviceList.Clear();
 
-            // Subscribe to the device discovered event
-            _adapter.DeviceDiscovered += (s, a) =>
-            {
-                    // Unnamed devices and ones already listed are skipped, so repeat
-                    // advertisements do not duplicate rows.
-                    if (!deviceList.Contains(a.Device) && a.Device.Name != null)
-                    {
-                        deviceList.Add(a.Device);
-                    }
-            };
+            // Subscribe to the device discovered event once, however often the user scans.
+            // Unnamed devices and ones already listed are skipped, so repeat advertisements do
+            // not duplicate rows.
+            _adapter.DeviceDiscovered -= OnDeviceDiscovered;
+            _adapter.DeviceDiscovered += OnDeviceDiscovered;
 
             if (ble.Adapter.IsScanning==false)
             {
@@ -437,6 +433,7 @@ public partial class BluetoothPage : ContentPage, IDisposable
                 {
                     // The last attempt always ends here or in a success return.
                     HandleError(operation_id, ex);
+                    lv.SelectedItem = null;
                     return;
                 }
             }
@@ -501,7 +498,8 @@ public partial class BluetoothPage : ContentPage, IDisposable
     /// <summary>
     /// Opens its own GATT connection with autoConnect true and waits 5 s before asking for the MTU.
     /// RequestMtu returning true means only that the request was queued, and the outcome arrives
-    /// through the callback.
+    /// through the callback, which closes that connection; a request that is not queued closes it
+    /// here.
     /// </summary>
     private async Task RequestMtuAsync(IDevice device, int mtuSize)
     {
@@ -532,6 +530,7 @@ public partial class BluetoothPage : ContentPage, IDisposable
                     else
                     {
                         Console.WriteLine($"Failed to request MTU.{isMtuRequested}");
+                        gatt.Close();
                     }
                 }
                 else

@@ -8,7 +8,8 @@ namespace SolreTor.View
     {
         /// <summary>
         /// Android calls this after an MTU request completes. Both the negotiated size and the
-        /// status are logged even when the request failed.
+        /// status are logged even when the request failed. The connection was opened only for
+        /// this request, so it is closed here.
         /// </summary>
         public override void OnMtuChanged(BluetoothGatt gatt, int mtu, GattStatus status)
         {
@@ -24,6 +25,7 @@ namespace SolreTor.View
             {
                 Console.WriteLine("MTU request failed");
             }
+            gatt.Close();
         }
     }
 }

@@ -77,8 +77,9 @@ namespace SolreTor.View
                 BluetoothStatusManager.NotifyBluetoothStateChanged(isBleOn);
                 BluetoothStatusManager.NotifyDeviceConnectionChanged(isConnected);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.WriteLine($"Error checking Bluetooth state: {ex.Message}");
             }
         }
 

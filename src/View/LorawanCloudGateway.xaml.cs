@@ -483,6 +483,14 @@ public partial class LorawanCloudGateway : ContentPage
                 return;
             }
 
+            // The frame below separates its fields with commas, so a comma inside a value would
+            // shift every field after it.
+            if (new[] { WifiName.Text, WifiPassword.Text, networkServer.Text, ZipPassword.Text, connectionString.Text, TTN_API_key.Text }.Any(v => v.Contains(',')))
+            {
+                await DisplayAlert("Validation Error", "Commas are not allowed in the values sent to the gateway", "OK");
+                return;
+            }
+
            
 
             // Validate Azure IoT Hub connection string format
@@ -602,9 +610,9 @@ public partial class LorawanCloudGateway : ContentPage
                         return;
                     }
 
-                    // Encoding.ASCII replaces every character outside 0–127 with '?'. Non-ASCII
-                    // SSIDs or passwords therefore reach the device altered.
-                    byte[] dataToWrite = Encoding.ASCII.GetBytes(pmsg);
+                    // UTF-8 sends ASCII text byte for byte and keeps non-ASCII SSIDs or passwords
+                    // intact.
+                    byte[] dataToWrite = Encoding.UTF8.GetBytes(pmsg);
 
                     try
                     {
@@ -624,7 +632,7 @@ public partial class LorawanCloudGateway : ContentPage
                             await DisplayAlert("Info", $"Acknowledgment not recieved.\n{status}", "OK");
                             IsBusy = false;
                             Navigation.PopAsync();
-                           
+                            return;
                         }
 
                         string responseString = Encoding.ASCII.GetString(read_data);

@@ -34,7 +34,7 @@ public partial class UnMappedDeviceList : ContentPage, IDisposable
         // Binding the ObservableCollection lets later Add and Clear calls update the list
         // directly.
         lv.ItemsSource = deviceList;
-        SerielKey = Preferences.Get("deviceUid", null).ToString();
+        SerielKey = Preferences.Get("deviceUid", string.Empty);
 
     }
     private string deviceUid;
@@ -187,7 +187,7 @@ public partial class UnMappedDeviceList : ContentPage, IDisposable
                             {
                                 // Invalid device response for DeviceIdentity
                                 logger.LogWarning("Invalid device response for DeviceIdentity: {DeviceIdentity}", selectedDevice.DeviceIdentity);
-                                DisplayAlert("Error", $"{getDevice?.result}", "OK");
+                                await DisplayAlert("Error", $"{getDevice?.result}", "OK");
                                 await DisplayAlert("Error", $"{getDevice?.result?.Authentication?.PrimaryKey}", "OK");
                                 await DisplayAlert("Error", "Invalid device response", "OK");
                             }

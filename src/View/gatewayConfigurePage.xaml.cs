@@ -282,6 +282,15 @@ namespace SolreTor.View
                     return;
                 }
 
+                // The payload below separates name and password with a comma, so neither may hold
+                // one.
+                if (username.Text.Contains(',') || password.Text.Contains(','))
+                {
+                    IsBusy = false;
+                    await DisplayAlert("Configuration", "Wi-Fi name and password cannot contain commas", "OK");
+                    return;
+                }
+
                 try
                 {
                     _services = await _device.GetServicesAsync();
@@ -292,10 +301,10 @@ namespace SolreTor.View
                         return;
                     }
 
-                    // The first discovered service and its first characteristic are used, not
-                    // fixed UUIDs. If the gateway exposes its services in another order, the
-                    // payload goes to whatever comes first.
-                    var service = _services[0];
+                    // The first discovered service that is not a standard one (a Bluetooth SIG
+                    // UUID on the base 0000xxxx-0000-1000-8000-00805f9b34fb, such as Device
+                    // Information) and its first characteristic are used, not fixed UUIDs.
+                    var service = _services.FirstOrDefault(s => !s.Id.ToString().EndsWith("-0000-1000-8000-00805f9b34fb")) ?? _services[0];
                     _service = await _device.GetServiceAsync(service.Id);
 
                     if (_service == null)
@@ -325,12 +334,12 @@ namespace SolreTor.View
                         return;
                     }
 
-                    // The payload is "name,password" in ASCII, e.g. "Home,abc123" becomes 11
-                    // bytes. Characters outside ASCII are encoded as '?'.
+                    // The payload is "name,password" in UTF-8, e.g. "Home,abc123" becomes 11
+                    // bytes.
                     string pmsg = username.Text + "," + password.Text;
                     await DisplayAlert("About to send", pmsg, "ok");
 
-                    var data = Encoding.ASCII.GetBytes(pmsg);
+                    var data = Encoding.UTF8.GetBytes(pmsg);
 
                     try
                     {

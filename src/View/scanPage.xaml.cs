@@ -109,11 +109,10 @@ namespace SolreTor.View
 
                 // Check and request camera permissions
                 var cameraStatus = await Permissions.CheckStatusAsync<Permissions.Camera>();
-                // Only the Denied status leads to a request. Any other status, such as Unknown,
-                // falls through to the ready state without asking for permission.
-                if (cameraStatus == PermissionStatus.Denied)
+                // Any status but Granted, such as Unknown on a first launch, leads to a request.
+                if (cameraStatus != PermissionStatus.Granted)
                 {
-                    logger.LogWarning("Camera permissions denied. Requesting permission.");
+                    logger.LogWarning("Camera permission not granted. Requesting permission.");
                     var result = await Permissions.RequestAsync<Permissions.Camera>();
                     if (result == PermissionStatus.Denied)
                     {
@@ -294,17 +293,14 @@ namespace SolreTor.View
 
                         LogDeviceInfo();
 
-                        // Four tests, any one of which is a match: the QR UID equals the stored
-                        // DEVICE_ID, the QR UID equals the UID taken from the device name,
-                        // DEVICE_ID contains the name UID, or the name UID contains the QR UID.
-                        // The last two tests run only when a name UID exists, because every string
-                        // contains the empty string. The two Contains tests are case-sensitive,
-                        // unlike the Equals tests. For example, a name "Unit-AB12" with QR "AB12"
-                        // matches through the name UID.
+                        // Three tests, any one of which is a match, all ignoring case: the QR UID
+                        // equals the stored DEVICE_ID, the QR UID equals the UID taken from the
+                        // device name, or the QR UID is the whole address part that DEVICE_ID ends
+                        // with. Only whole UIDs match, so a part of one matches nothing. For
+                        // example, a name "Unit-AB12" with QR "AB12" matches through the name UID.
                         bool isMatch = uid.Equals(connectedDeviceId, StringComparison.OrdinalIgnoreCase) ||
                                       uid.Equals(deviceName, StringComparison.OrdinalIgnoreCase) ||
-                                      (!string.IsNullOrEmpty(deviceName) && connectedDeviceId.Contains(deviceName)) ||
-                                      (!string.IsNullOrEmpty(deviceName) && deviceName.Contains(uid));
+                                      connectedDeviceId.EndsWith("-" + uid, StringComparison.OrdinalIgnoreCase);
 
                         logger.LogInformation($"Matching - QR: {uid}, Connected ID: {connectedDeviceId}, Device Name UID: {deviceName}, Match: {isMatch}");
 

@@ -20,17 +20,35 @@ namespace Android.Bluetooth
         public string Name { get; }
         public string Address { get; }
 
-        public BluetoothGatt ConnectGatt(Android.Content.Context context, bool autoConnect, BluetoothGattCallback callback) =>
-            new BluetoothGatt(callback);
+        /// <summary>The GATT clients opened on the device and not closed yet.</summary>
+        public List<BluetoothGatt> Gatts { get; } = new();
+
+        public BluetoothGatt ConnectGatt(Android.Content.Context context, bool autoConnect, BluetoothGattCallback callback)
+        {
+            var gatt = new BluetoothGatt(this, callback);
+            lock (Gatts) Gatts.Add(gatt);
+            return gatt;
+        }
     }
 
     public class BluetoothGatt : Java.Lang.Object
     {
         /// <summary>The largest MTU Android grants.</summary>
         const int MaxMtu = 517;
+        readonly BluetoothDevice device;
         readonly BluetoothGattCallback callback;
 
-        internal BluetoothGatt(BluetoothGattCallback callback) => this.callback = callback;
+        internal BluetoothGatt(BluetoothDevice device, BluetoothGattCallback callback)
+        {
+            this.device = device;
+            this.callback = callback;
+        }
+
+        /// <summary>Releases the client.</summary>
+        public void Close()
+        {
+            lock (device.Gatts) device.Gatts.Remove(this);
+        }
 
         /// <summary>Queues the request; the granted MTU arrives through the callback.</summary>
         public bool RequestMtu(int mtu)

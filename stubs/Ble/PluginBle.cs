@@ -2,7 +2,8 @@
 // adapter that "discovers" the simulated peripherals described in Ble/devices.json (beside the
 // app's assembly). A write to a characteristic sets the reply the file gives for that command
 // (or, for a command the file does not list, what was written) as the value of that
-// characteristic, or of the one the reply names with "on"; ReadAsync returns that value.
+// characteristic, or of the one the reply names with "on"; ReadAsync returns that value, with the
+// GATT status the file gives for the reply (0, success, when it gives none).
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -175,6 +176,7 @@ namespace Plugin.BLE
         readonly SimulatedDevice device;
         readonly DeviceFile.Characteristic data;
         byte[] value = Array.Empty<byte>();
+        int status;
 
         public SimulatedCharacteristic(SimulatedDevice device, DeviceFile.Characteristic data)
         {
@@ -197,25 +199,28 @@ namespace Plugin.BLE
                 Written.Add(command);
             var target = this;
             var reply = command;
+            var status = 0;
             foreach (var rule in this.data.Replies)
             {
                 var match = Regex.Match(command, "^(?:" + rule.Command + ")$", RegexOptions.Singleline);
                 if (match.Success)
                 {
                     reply = match.Result(rule.Reply);
+                    status = rule.Status;
                     if (rule.On != null)
                         target = device.FindCharacteristic(Guid.Parse(rule.On));
                     break;
                 }
             }
             target.value = Encoding.ASCII.GetBytes(reply);
+            target.status = status;
             return Task.FromResult(0);
         }
 
         public Task<(byte[] data, int resultCode)> ReadAsync()
         {
             EnsureConnected();
-            return Task.FromResult((value, 0));
+            return Task.FromResult((value, status));
         }
 
         void EnsureConnected()
@@ -255,13 +260,15 @@ namespace Plugin.BLE
         /// <summary>
         /// Command: a regular expression the whole written text must match. Reply: the text the
         /// device answers ($1... refer to the command's groups). On: the characteristic whose
-        /// value the reply becomes, when it is not the one written to.
+        /// value the reply becomes, when it is not the one written to. Status: the GATT status
+        /// with which the device answers the read of the reply (0, success, when not given).
         /// </summary>
         public class Rule
         {
             public string Command { get; set; }
             public string Reply { get; set; }
             public string On { get; set; }
+            public int Status { get; set; }
         }
     }
 }

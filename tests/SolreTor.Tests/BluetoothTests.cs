@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Storage;
@@ -52,7 +53,7 @@ public class BluetoothTests
     }
 
     [Fact]
-    public async Task ScanListsTheDevicesWithTheirTypes()
+    public async Task ScanListsTheDevicesWithTheirTypesAndScanningAgainKeepsOneHandler()
     {
         using var host = await ScanAsync();
         var texts = host.Texts();
@@ -60,6 +61,11 @@ public class BluetoothTests
         Assert.Contains(LoraGateway + " Gateway", texts);
         Assert.Contains(WifiGateway + " Gateway", texts);
         Assert.Contains("Test-5A1B2C3D4E6F Sensor", texts);
+
+        await host.TapAsync("Scan for available devices");
+        Assert.Equal(texts, host.Texts());
+        var handlers = (Delegate)typeof(SimulatedAdapter).GetField("DeviceDiscovered", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Adapter);
+        Assert.Single(handlers.GetInvocationList(), h => h.Target == host.CurrentPage);
     }
 
     [Fact]
@@ -81,6 +87,9 @@ public class BluetoothTests
         Assert.Contains("No firmware info available", host.Texts());
         await host.WaitUntilAsync(() => host.Texts().Contains("PCB2V6 firmware v2.4.1 (2024-11-08)"), 15);
         Assert.Equal(new[] { "VERSION_NAME" }, await WrittenAsync(Controller, 2, 0));
+        // The GATT client opened for the MTU request is closed once the MTU is answered.
+        var native = (Android.Bluetooth.BluetoothDevice)Adapter.ConnectedDevices.Single().NativeDevice;
+        await host.WaitUntilAsync(() => { lock (native.Gatts) return native.Gatts.Count == 0; });
     }
 
     static async Task<HeadlessHost> OpenLoraGatewayAsync(BackendServer server, string connectionString)
@@ -115,7 +124,7 @@ public class BluetoothTests
     }
 
     [Fact]
-    public async Task LoraGatewayRefusesAMalformedConnectionString()
+    public async Task LoraGatewayRefusesAMalformedConnectionStringAndACommaInAValue()
     {
         await using var server = await BackendServer.StartAsync();
         using var host = await OpenLoraGatewayAsync(server, "HostName=hub1.azure-devices.net;DeviceId=gw1");
@@ -124,22 +133,32 @@ public class BluetoothTests
         await host.TypeAsync("connectionString", "HostName=hub1.azure-devices.net;DeviceId=gw1;SharedAccessKey=not-base64!");
         await host.TapAsync("Save Configuration");
         await host.WaitUntilAsync(() => host.Alerts.Count(a => a.StartsWith("Validation Error | Invalid Azure IoT Hub connection string format.")) == 2);
+
+        await host.TypeAsync("connectionString", "HostName=hub1.azure-devices.net;DeviceId=gw1;SharedAccessKey=a2V5");
+        await host.TypeAsync("WifiName", "Home,2");
+        await host.TapAsync("Save Configuration");
+        await host.WaitUntilAsync(() => host.Alerts.Contains("Validation Error | Commas are not allowed in the values sent to the gateway | OK"));
         Assert.IsType<LorawanCloudGateway>(host.CurrentPage);
         Assert.Empty(await WrittenAsync(LoraGateway, 1, 1));
     }
 
+    /// <summary>The gateway lists the standard Device Information service before its own.</summary>
     [Fact]
-    public async Task WifiGatewayGetsSsidAndPassword()
+    public async Task WifiGatewayGetsSsidAndPasswordButNoComma()
     {
         await using var server = await BackendServer.StartAsync();
         using var host = await ScanAsync(server);
         await host.PickAsync("lv", WifiGateway);
         await host.WaitForPageAsync<gatewayConfigurePage>();
-        await host.TypeAsync("username", "Home");
+        await host.TypeAsync("username", "Home,2");
         await host.TypeAsync("password", "abc123");
         await host.TapAsync("Configure Gateway");
+        await host.WaitUntilAsync(() => host.Alerts.Contains("Configuration | Wi-Fi name and password cannot contain commas | OK"));
+
+        await host.TypeAsync("username", "Home");
+        await host.TapAsync("Configure Gateway");
         await host.WaitForPageAsync<MainPage>();
-        Assert.Equal(new[] { "Home,abc123" }, await WrittenAsync(WifiGateway, 0, 0));
+        Assert.Equal(new[] { "Home,abc123" }, await WrittenAsync(WifiGateway, 1, 0));
         Assert.Contains("Success | Data written successfully. | OK", host.Alerts);
     }
 

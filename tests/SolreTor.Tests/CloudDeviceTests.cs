@@ -48,13 +48,17 @@ public class CloudDeviceTests
     }
 
     [Fact]
-    public async Task ScanningAnotherDevicesCodeIsRefused()
+    public async Task ScanningAnotherDevicesCodeOrAPartOfTheUidIsRefused()
     {
         await using var server = await BackendServer.StartAsync();
         using var host = await ScanPageAsync(server, "PCB2V6-AABBCCDDEEFF");
         await host.TapAsync("Start Scanning");
         await host.WaitUntilAsync(() => host.Texts().Contains("Device mismatch - Ready to scan again"));
         Assert.Contains(host.Alerts, a => a.StartsWith("Device Mismatch | Scanned UID: AABBCCDDEEFF"));
+
+        Environment.SetEnvironmentVariable("SOLRETOR_QR_CODE", "PCB2V6-12F4");
+        await host.TapAsync("Start Scanning");
+        await host.WaitUntilAsync(() => host.Alerts.Any(a => a.StartsWith("Device Mismatch | Scanned UID: 12F4")));
         Assert.IsType<scanPage>(host.CurrentPage);
     }
 
