@@ -140,15 +140,11 @@ namespace SolreTor.View
                                     // active, enabled or status and its value, lowercased, is "1",
                                     // "true", "active" or "enabled". The first match stops the
                                     // scan.
-                                    if (propName.Contains("flag") || propName.Contains("active") ||
-                                        propName.Contains("enabled") || propName.Contains("status"))
+                                    if (IsEnabledEntry(propName, propValue))
                                     {
-                                        if (propValue == "1" || propValue == "true" || propValue == "active" || propValue == "enabled")
-                                        {
-                                            isActive = true;
-                                            logger.LogInformation($"Active sensor found: {property.Key} (flag: {propName}={propValue})");
-                                            break;
-                                        }
+                                        isActive = true;
+                                        logger.LogInformation($"Active sensor found: {property.Key} (flag: {propName}={propValue})");
+                                        break;
                                     }
                                 }
                                 catch (Exception nestedEx)
@@ -350,6 +346,14 @@ namespace SolreTor.View
                 SensorDetailsLayout.Children.Add(errorLayout);
             }
         }
+
+        /// <summary>
+        /// A lowercased key containing flag, active, enabled or status, with a lowercased value of
+        /// "1", "true", "active" or "enabled", marks its sensor as enabled.
+        /// </summary>
+        private static bool IsEnabledEntry(string key, string value) =>
+            (key.Contains("flag") || key.Contains("active") || key.Contains("enabled") || key.Contains("status")) &&
+            (value == "1" || value == "true" || value == "active" || value == "enabled");
 
         // Helper method to parse JSON strings into JToken
         private JToken ParseJsonIfNeeded(JToken token)
@@ -812,9 +816,7 @@ namespace SolreTor.View
                                     string propValue = prop.Value?.ToString(); // This can be null, so we handle it
 
                                     // Check for enabled flag, by the card view's rule
-                                    string propValueLower = propValue?.ToLower() ?? "";
-                                    if ((propKeyLower.Contains("flag") || propKeyLower.Contains("active") || propKeyLower.Contains("enabled") || propKeyLower.Contains("status")) &&
-                                        (propValueLower == "1" || propValueLower == "true" || propValueLower == "active" || propValueLower == "enabled"))
+                                    if (IsEnabledEntry(propKeyLower, propValue?.ToLower() ?? ""))
                                     {
                                         isEnabled = true;
                                     }

@@ -247,17 +247,9 @@ public partial class ChartMenuModal : ContentPage
 
     private void SetIntervalFromSettings(string interval)
     {
-        // Set picker value; one not in the list (a button's, such as "6h") clears the picker, so
-        // the button chosen below counts, as when it is tapped
-        int intervalIndex = IntervalOptions.IndexOf(interval);
-        if (intervalIndex >= 0)
-        {
-            IntervalPicker.SelectedIndex = intervalIndex;
-        }
-        else
-        {
-            IntervalPicker.SelectedIndex = -1;
-        }
+        // Set picker value; one not in the list (a button's, such as "6h") gives -1 and clears the
+        // picker, so the button chosen below counts, as when it is tapped
+        IntervalPicker.SelectedIndex = IntervalOptions.IndexOf(interval);
 
         // Update button styles
         OneMinButton.Style = Resources["ProcessingButtonUnselected"] as Style;
