@@ -288,7 +288,7 @@ namespace SolreTor.View
                         // The parsed UID is stored even when it turns out not to match.
                         Preferences.Set("deviceUid", uid);
 
-                        var deviceName = GetUidFromDeviceName();
+                        var deviceNameUid = GetUidFromDeviceName();
                         var connectedDeviceId = Preferences.Get("DEVICE_ID", string.Empty);
 
                         LogDeviceInfo();
@@ -299,21 +299,21 @@ namespace SolreTor.View
                         // with. Only whole UIDs match, so a part of one matches nothing. For
                         // example, a name "Unit-AB12" with QR "AB12" matches through the name UID.
                         bool isMatch = uid.Equals(connectedDeviceId, StringComparison.OrdinalIgnoreCase) ||
-                                      uid.Equals(deviceName, StringComparison.OrdinalIgnoreCase) ||
+                                      uid.Equals(deviceNameUid, StringComparison.OrdinalIgnoreCase) ||
                                       connectedDeviceId.EndsWith("-" + uid, StringComparison.OrdinalIgnoreCase);
 
-                        logger.LogInformation($"Matching - QR: {uid}, Connected ID: {connectedDeviceId}, Device Name UID: {deviceName}, Match: {isMatch}");
+                        logger.LogInformation($"Matching - QR: {uid}, Connected ID: {connectedDeviceId}, Device Name UID: {deviceNameUid}, Match: {isMatch}");
 
                         if (!isMatch)
                         {
                             await DisplayAlert("Device Mismatch",
-                                $"Scanned UID: {uid}\nConnected Device ID: {connectedDeviceId}\nDevice Name UID: {deviceName}\n\nPlease ensure you're scanning the QR code for the connected device.",
+                                $"Scanned UID: {uid}\nConnected Device ID: {connectedDeviceId}\nDevice Name UID: {deviceNameUid}\n\nPlease ensure you're scanning the QR code for the connected device.",
                                 "OK");
                             StatusLabel.Text = "Device mismatch - Ready to scan again";
                             return;
                         }
 
-                        Preferences.Set("deviceConnected", deviceName);
+                        Preferences.Set("deviceConnected", deviceNameUid);
                         StatusLabel.Text = "QR code matched! Navigating...";
                         await Navigation.PushAsync(new UnMappedDeviceList());
                     }
