@@ -145,12 +145,12 @@ public partial class UnMappedDeviceList : ContentPage, IDisposable
 
                 selectedDevice = lv.SelectedItem as devicelist;
 
-                var ph_device = Preferences.Get("deviceConnected", string.Empty);
+                var connectedDeviceUid = Preferences.Get("deviceConnected", string.Empty);
                 deviceUid = Preferences.Get("deviceUid", string.Empty);
 
                 // Mapping goes ahead only when the uid stored for the Bluetooth connection equals
                 // the uid stored from the QR scan.
-                if (ph_device != deviceUid)
+                if (connectedDeviceUid != deviceUid)
                 {
                     await DisplayAlert("Error", $"Bluetooth device and QR code device don't match", "OK");
                 }
