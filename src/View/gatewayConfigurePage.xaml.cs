@@ -199,9 +199,8 @@ namespace SolreTor.View
 
                 // Guid.Parse throws FormatException if the stored id is not a GUID. The catch
                 // below then shows the popup with the operation ID and leaves the page.
-                Guid c = Guid.Parse(deviceId);
-                Plugin.BLE.Abstractions.Contracts.IDevice m_device = await _adapter.ConnectToKnownDeviceAsync(c);
-                _device = m_device;
+                Guid deviceGuid = Guid.Parse(deviceId);
+                _device = await _adapter.ConnectToKnownDeviceAsync(deviceGuid);
 
                 foreach (var device in _adapter.ConnectedDevices)
                 {
