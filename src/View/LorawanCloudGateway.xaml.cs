@@ -365,8 +365,7 @@ public partial class LorawanCloudGateway : ContentPage
             // Use the existing device ID to retrieve the device
             Guid parsedGuid = Guid.Parse(deviceId);
             // This connects directly by the stored id, with no scan.
-            var device = await _adapter.ConnectToKnownDeviceAsync(parsedGuid);
-            _device = device;
+            _device = await _adapter.ConnectToKnownDeviceAsync(parsedGuid);
 
             // Check if the device is connected and proceed accordingly
             foreach (var d in _adapter.ConnectedDevices)
