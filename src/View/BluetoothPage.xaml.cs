@@ -363,9 +363,9 @@ public partial class BluetoothPage : ContentPage, IDisposable
                             // The last service and its last characteristic are used. An empty list
                             // throws, which is caught and logged below.
                             Service = await device.GetServiceAsync(Services[Services.Count - 1].Id);
-                            IReadOnlyList<ICharacteristic> ccc = await Service.GetCharacteristicsAsync();
+                            IReadOnlyList<ICharacteristic> characteristics = await Service.GetCharacteristicsAsync();
 
-                            var read_charecter = await Service.GetCharacteristicAsync(ccc[ccc.Count - 1].Id);
+                            var read_charecter = await Service.GetCharacteristicAsync(characteristics[characteristics.Count - 1].Id);
                             // Removed first so a failed read cannot leave an older device's
                             // version behind.
                             Microsoft.Maui.Storage.Preferences.Remove("firmwareinfo");
