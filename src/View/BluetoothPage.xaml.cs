@@ -113,9 +113,9 @@ public partial class BluetoothPage : ContentPage, IDisposable
             }
             // Medium accuracy with a 10 s limit. A null location returns before the list is
             // cleared, so earlier results stay visible.
-            var request1 = new GeolocationRequest(GeolocationAccuracy.Medium, TimeSpan.FromSeconds(10));
+            var locationRequest = new GeolocationRequest(GeolocationAccuracy.Medium, TimeSpan.FromSeconds(10));
 
-            var location = await Geolocation.GetLocationAsync(request1);
+            var location = await Geolocation.GetLocationAsync(locationRequest);
 
 
             if (location == null)
@@ -163,10 +163,10 @@ public partial class BluetoothPage : ContentPage, IDisposable
         var operation_id = Guid.NewGuid().ToString();
         try
         {
-            var request2 = new GeolocationRequest(accuracy: GeolocationAccuracy.Default);
+            var locationRequest = new GeolocationRequest(accuracy: GeolocationAccuracy.Default);
 
             // Check if location services are enabled
-            var location = await Geolocation.GetLocationAsync(request2);
+            var location = await Geolocation.GetLocationAsync(locationRequest);
 
             if (location == null)
             {
