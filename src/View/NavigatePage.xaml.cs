@@ -135,12 +135,10 @@ public partial class NavigatePage : ContentPage
             IsBusy = true;
             // The last service and its last characteristic are taken as the command channel; an
             // empty list throws here, and the catch reports it as an alert.
-            IReadOnlyList<IService> services = await _device.GetServicesAsync();
-            _services = services;
+            _services = await _device.GetServicesAsync();
             Console.WriteLine("service1===" + _services[_services.Count - 1].Id.ToString());
             _service = await _device.GetServiceAsync(_services[_services.Count - 1].Id);
-            IReadOnlyList<ICharacteristic> characteristics;
-            characteristics = await _service.GetCharacteristicsAsync();
+            IReadOnlyList<ICharacteristic> characteristics = await _service.GetCharacteristicsAsync();
             Console.WriteLine("service2====" + characteristics[characteristics.Count - 1].Id.ToString());
 
             ICharacteristic characteristic = await _service.GetCharacteristicAsync(characteristics[characteristics.Count - 1].Id);
@@ -169,13 +167,11 @@ public partial class NavigatePage : ContentPage
         {
             IsBusy = true;
 
-            var services = await _device.GetServicesAsync();
-            _services = services;
+            _services = await _device.GetServicesAsync();
 
             Console.WriteLine("service1===" + _services[_services.Count - 1].Id.ToString());
             _service = await _device.GetServiceAsync(_services[_services.Count - 1].Id);
-            IReadOnlyList<ICharacteristic> characteristics;
-            characteristics = await _service.GetCharacteristicsAsync();
+            IReadOnlyList<ICharacteristic> characteristics = await _service.GetCharacteristicsAsync();
             Console.WriteLine("service2====" + characteristics[characteristics.Count - 1].Id.ToString());
 
             ICharacteristic characteristic = await _service.GetCharacteristicAsync(characteristics[characteristics.Count - 1].Id);
@@ -190,7 +186,7 @@ public partial class NavigatePage : ContentPage
 
             Dictionary<string, JToken> response = await App.RestService.GetDeviceByDeviceIdentity(deviceId);
 
-            Console.WriteLine("Accessing dynamic properties"+response?.ToString()!);
+            Console.WriteLine("Accessing dynamic properties"+response?.ToString());
             if (response == null)
             {
                 Console.WriteLine("No response received.");
@@ -200,10 +196,10 @@ public partial class NavigatePage : ContentPage
             {
                 // The push is discarded rather than awaited, so PK_Clicked starts before
                 // navigation completes.
-                _ = Navigation.PushAsync(new SensorDetailsPage(response!));
+                _ = Navigation.PushAsync(new SensorDetailsPage(response));
                 PK_Clicked();
                 Console.WriteLine("Accessing dynamic properties");
-                Console.WriteLine("Device Identity: " + response?.ToString()!);
+                Console.WriteLine("Device Identity: " + response?.ToString());
             }
 
 
