@@ -81,8 +81,7 @@ public partial class ConfigurePage : ContentPage, INotifyPropertyChanged
     {
         try
         {
-            var service = await _device.GetServiceAsync(Guid.Parse("75298ef0-f0e6-11ea-adc1-0242ac120002"));
-            _service = service;
+            _service = await _device.GetServiceAsync(Guid.Parse("75298ef0-f0e6-11ea-adc1-0242ac120002"));
             _check = _check == "A" ? "B" : "A";
             var characteristic = await _service.GetCharacteristicAsync(Guid.Parse("c6a002fe-f263-11ea-adc1-0242ac120002"));
             byte[] arr = Encoding.ASCII.GetBytes(_check);
