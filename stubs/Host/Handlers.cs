@@ -23,7 +23,7 @@ sealed class NavigationHandler : ViewHandler<IStackNavigationView, object>
             var request = (NavigationRequest)args;
             foreach (var page in request.NavigationStack)
                 HeadlessHost.Attach((Element)page, handler.MauiContext);
-            ((IStackNavigation)view).NavigationFinished(request.NavigationStack);
+            view.NavigationFinished(request.NavigationStack);
         },
     };
 

@@ -41,7 +41,7 @@ public sealed class HeadlessHost : IDisposable
             Preferences.Set("api", api);
         var app = MauiProgram.CreateMauiApp();
         context = new MauiContext(new Services(app.Services, this));
-        var application = (IApplication)app.Services.GetRequiredService<IApplication>();
+        var application = app.Services.GetRequiredService<IApplication>();
         var appHandler = new AppHandler();
         appHandler.SetMauiContext(context);
         ((Application)application).Handler = appHandler;
@@ -135,7 +135,7 @@ public sealed class HeadlessHost : IDisposable
         switch (element)
         {
             case Button button: button.SendClicked(); break;
-            case ImageButton image: ((IButtonController)image).SendClicked(); break;
+            case ImageButton image: image.SendClicked(); break;
             default:
                 var (owner, tap) = Tappable(element);
                 typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)
