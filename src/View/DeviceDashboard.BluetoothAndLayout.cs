@@ -802,7 +802,7 @@ public partial class DeviceDashboard : ContentPage
             VerticalOptions = LayoutOptions.CenterAndExpand
         };
         ImageCarousel.SetBinding(ItemsView.ItemsSourceProperty, "imagesCollection");
-        ImageCarousel.ItemTemplate = new DataTemplate(new fo().LoadDataTemplate);
+        ImageCarousel.ItemTemplate = new DataTemplate(new ImageItemTemplate().LoadDataTemplate);
         var imageStack = new StackLayout();
         imageStack.Add(new Label
         {
