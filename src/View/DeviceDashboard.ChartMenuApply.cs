@@ -25,12 +25,10 @@ namespace SolreTor.View
         private async void OnChartMenuApplyClicked(object sender, EventArgs e)
         {
             // Read selected settings from pickers
-            var rangePicker = RangePicker;
-            var aggPicker = AggregationPicker;
             // A missing picker or no selection falls back to "Last 5 minutes" and "AVG", so both
             // the save and the load always get non-null strings.
-            var savedRange = rangePicker?.SelectedItem?.ToString() ?? "Last 5 minutes";
-            var savedAgg = aggPicker?.SelectedItem?.ToString() ?? "AVG";
+            var savedRange = RangePicker?.SelectedItem?.ToString() ?? "Last 5 minutes";
+            var savedAgg = AggregationPicker?.SelectedItem?.ToString() ?? "AVG";
             // Save settings before loading new data
             SaveChartSettings(savedRange, savedAgg);
             // Load chart data immediately with selected settings

@@ -118,11 +118,10 @@ namespace SolreTor.View
                 };
                 var response = await _restService.PullTelemetrySeriesDataAsync(request);
 
-                var deviceParameters = response;
                 int status = 4;
-                if (deviceParameters?.Result?.Properties != null)
+                if (response?.Result?.Properties != null)
                 {
-                    var netStat = deviceParameters.Result.Properties
+                    var netStat = response.Result.Properties
                         .FirstOrDefault(p => p.Name == "NET_Stat")?.Values
                         ?.LastOrDefault(v => v.HasValue);
 
@@ -254,8 +253,6 @@ namespace SolreTor.View
                     return;
                 }
 
-                var _ = _selectedDevice.Id;
-                var id = _selectedDevice.Id;
                 // Cast from SiteLocationId. If that is a nullable type holding null, this throws
                 // into the catch, which logs the error without showing an alert.
                 int locationId = (int)_selectedDevice.SiteLocationId;

@@ -389,37 +389,34 @@ public partial class DeviceDashboard : ContentPage
             var savedAggregation = settings.Aggregation;
 
             // Update UI pickers to match saved settings (without triggering selection events)
-            var rangePicker = RangePicker;
-            var aggregationPicker = AggregationPicker;
-
             // Only update if different to avoid unnecessary events
-            if (rangePicker != null)
+            if (RangePicker != null)
             {
                 // A saved value no longer offered by the picker falls back to the first item. Both
                 // the picker and the value passed to LoadChartData change, so they stay in step.
-                if (rangePicker.Items.Contains(savedRange))
+                if (RangePicker.Items.Contains(savedRange))
                 {
-                    rangePicker.SelectedItem = savedRange;
+                    RangePicker.SelectedItem = savedRange;
                 }
-                else if (rangePicker.Items.Count > 0)
+                else if (RangePicker.Items.Count > 0)
                 {
                     // If saved range is not in the list, use the first item as default
-                    savedRange = rangePicker.Items[0];
-                    rangePicker.SelectedIndex = 0;
+                    savedRange = RangePicker.Items[0];
+                    RangePicker.SelectedIndex = 0;
                 }
             }
 
-            if (aggregationPicker != null)
+            if (AggregationPicker != null)
             {
-                if (aggregationPicker.Items.Contains(savedAggregation))
+                if (AggregationPicker.Items.Contains(savedAggregation))
                 {
-                    aggregationPicker.SelectedItem = savedAggregation;
+                    AggregationPicker.SelectedItem = savedAggregation;
                 }
-                else if (aggregationPicker.Items.Count > 0)
+                else if (AggregationPicker.Items.Count > 0)
                 {
                     // If saved aggregation is not in the list, use the first item as default
-                    savedAggregation = aggregationPicker.Items[0];
-                    aggregationPicker.SelectedIndex = 0;
+                    savedAggregation = AggregationPicker.Items[0];
+                    AggregationPicker.SelectedIndex = 0;
                 }
             }
 
