@@ -175,8 +175,8 @@ namespace SolreTor.Data
 
                         Console.WriteLine(result.Error?.Message);
                     }
-                    var TerminateEndingTime = GC.GetTotalMemory(false);
-                    logger.LogInformation($"Total memory allocated now: {TerminateEndingTime} bytes,\nPhone Unique ID: {phone_uniqueId},\nOperation ID:{operation_id}");
+                    var totalMemory = GC.GetTotalMemory(false);
+                    logger.LogInformation($"Total memory allocated now: {totalMemory} bytes,\nPhone Unique ID: {phone_uniqueId},\nOperation ID:{operation_id}");
                     return null;
                 }
             }
@@ -279,7 +279,7 @@ namespace SolreTor.Data
                     foreach (var prop in desiredProperties)
                     {
                         var desiredPropertyValue = prop.Value;
-                        var desired_value = prop.Name;
+                        var desiredPropertyName = prop.Name;
 
                         if (desiredPropertyValue.Type == JTokenType.String)
                         {
@@ -294,18 +294,18 @@ namespace SolreTor.Data
                                     // malformed value does not drop the property or abort the
                                     // whole map.
                                     desiredPropertyValue = JToken.Parse(valueStr);
-                                    Console.WriteLine($"Parsed JSON string for {desired_value}: {desiredPropertyValue}");
+                                    Console.WriteLine($"Parsed JSON string for {desiredPropertyName}: {desiredPropertyValue}");
                                 }
                                 catch (Exception ex)
                                 {
-                                    Console.WriteLine($"Failed to parse JSON for {desired_value}: {ex.Message}");
+                                    Console.WriteLine($"Failed to parse JSON for {desiredPropertyName}: {ex.Message}");
                                 }
                             }
                         }
                         // Indexer assignment means a repeated property name keeps the last value
                         // rather than throwing.
-                        updatedProperties[desired_value] = desiredPropertyValue;
-                        Console.WriteLine($"sensor===={desired_value}: {desiredPropertyValue}");
+                        updatedProperties[desiredPropertyName] = desiredPropertyValue;
+                        Console.WriteLine($"sensor===={desiredPropertyName}: {desiredPropertyValue}");
                     }
                 }
 
