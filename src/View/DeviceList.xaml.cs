@@ -15,7 +15,7 @@ namespace SolreTor.View;
 public partial class DeviceList : ContentPage, IDisposable
 {
     GetAllDevice result;
-    devicelist id;
+    devicelist selectedDevice;
     ObservableCollection<devicelist> deviceList;
     private long total_items;
     private long current_page = 0;
@@ -191,12 +191,12 @@ public partial class DeviceList : ContentPage, IDisposable
         {
             if (lv.SelectedItem != null)
             {
-                id = lv.SelectedItem as devicelist;
+                selectedDevice = lv.SelectedItem as devicelist;
                 // PK_Clicked reads the device id back from this preference, so it must be stored
                 // first.
-                Preferences.Set("DeviceId", id.Id);
-                Preferences.Set("DeviceIdentity", id.DeviceIdentity);
-                logger.LogInformation($"Device Selected: {id.DeviceIdentity} with ID {id.Id}");
+                Preferences.Set("DeviceId", selectedDevice.Id);
+                Preferences.Set("DeviceIdentity", selectedDevice.DeviceIdentity);
+                logger.LogInformation($"Device Selected: {selectedDevice.DeviceIdentity} with ID {selectedDevice.Id}");
                 // PK_Clicked handles its own errors, so MainPage still opens if the key fetch
                 // fails.
                 await PK_Clicked();

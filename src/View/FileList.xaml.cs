@@ -18,7 +18,7 @@ public partial class FileList : ContentPage
        
     }
     
-    filelist id;
+    filelist selectedFile;
     
     ObservableCollection<filelist> fileList;
     long total_items, current_page, total_page;
@@ -119,7 +119,7 @@ public partial class FileList : ContentPage
             if (fv.SelectedItem == null)
                 return;
             IsBusy = true;
-            id = (fv.SelectedItem as filelist);
+            selectedFile = (fv.SelectedItem as filelist);
 
 
             // The link stays valid for three years from today, sent to the server as
@@ -127,7 +127,7 @@ public partial class FileList : ContentPage
             var year = DateTime.Now.Year + 3;
             string dateString = DateTime.Now.Month + "/" + DateTime.Now.Day + "/" + year;
 
-            var OTA_url = await App.RestService.GetURIforUpdate(id.Id, dateString);
+            var OTA_url = await App.RestService.GetURIforUpdate(selectedFile.Id, dateString);
             IsBusy = false;
             await DisplayAlert("OTA detail", "OTA url Copied", "Ok");
             Preferences.Set("OTA_url", OTA_url);
