@@ -75,8 +75,7 @@ public partial class FileList : ContentPage
         {
             // Reading this property rebuilds the list from the last fetched page, clearing and
             // refilling the shared collection each time.
-            var result = FileDataAsync();
-            return result;
+            return FileDataAsync();
         }
     }
 

@@ -99,14 +99,13 @@ namespace SolreTor.View.Models
         {
             get
             {
-                string result = NetStatus switch
+                return NetStatus switch
                 {
                     1 => "WiFi",
                     2 => "GSM",
                     3 => "LoRa",
                     _ => "Not Available"
                 };
-                return result;
             }
 
         }
@@ -163,10 +162,9 @@ namespace SolreTor.View.Models
                     {
                         if (telemetry != null)
                         {
-                            string name = telemetry;
                             TelemetryItems.Add(new TelemetryItem
                             {
-                                Name = name,
+                                Name = telemetry,
                             });
                         }
                     }
