@@ -169,17 +169,17 @@ namespace SolreTor.View {
                             // to hold at least as many entries as there are timestamps. A shorter
                             // list throws, and the catch below then drops the whole grid. A null
                             // Values list gives null for that cell.
-                            var nullable = property.Values?[i];
+                            var rawValue = property.Values?[i];
                             // A present value is round-tripped through its string form and kept
                             // only if it parses as a double. Anything unparsable is stored as
                             // null, so the table shows a blank cell instead of failing.
-                            var @add = nullable.HasValue
+                            var cellValue = rawValue.HasValue
                                 ? double.TryParse(property.Values[i]?.ToString(), out double value) ? (double?)value : null
                                 : null;
                             // Assigning by key means a repeated property name keeps the value of
                             // the last property with that name, which matches the distinct header
                             // columns.
-                            gridItem.DynamicProperties[property.Name] = @add;
+                            gridItem.DynamicProperties[property.Name] = cellValue;
                         }
 
                         gridData.Add(gridItem);
