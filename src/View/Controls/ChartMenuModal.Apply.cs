@@ -243,12 +243,12 @@ public partial class ChartMenuModal : ContentPage
 
                 // The subscription window runs from 5 minutes before now to 30 minutes after. With
                 // now = 12:00Z, that gives 11:55Z to 12:30Z, with a fixed 1-minute interval.
-                DateTime toDate_new = DateTime.UtcNow;
+                DateTime now = DateTime.UtcNow;
 
                 var subscriptionRequest = new TelemetrySubscriptionRequest
                 {
-                    FromDate = toDate_new.AddMinutes(-5),
-                    ToDate = toDate_new.AddMinutes(30),
+                    FromDate = now.AddMinutes(-5),
+                    ToDate = now.AddMinutes(30),
                     Properties = selectedProperties,
                     DeviceId = _selectedDevice?.DeviceName,
                     NodeId = "",
